@@ -1,0 +1,4 @@
+namespace Obtanix.Sid.Descriptors
+{
+  public delegate IDataTypeDescriptor DescriptorBuilderDelegate(byte servlinkTypeId);
+}

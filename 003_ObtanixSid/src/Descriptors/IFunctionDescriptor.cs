@@ -1,0 +1,7 @@
+namespace Obtanix.Sid.Descriptors
+{
+  public interface IFunctionDescriptor : IParameterDescriptor
+  {
+    ParameterDescriptor InvokeParameterDescriptor { get; }
+  }
+}

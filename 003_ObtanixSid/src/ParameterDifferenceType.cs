@@ -1,0 +1,12 @@
+namespace Obtanix.Sid
+{
+  public enum ParameterDifferenceType
+  {
+    AccessType,
+    DataType,
+    Expression,
+    RangeLimit,
+    Security,
+    Hidden
+  }
+}

@@ -1,0 +1,9 @@
+namespace Obtanix.Sid
+{
+  public enum PartialSettingsAllowed
+  {
+    Yes,
+    No,
+    Undefined // if the SID specification does not specify this
+  }
+}

@@ -1,0 +1,4 @@
+namespace Obtanix.Sid
+{
+  public delegate bool ProgressDelegate(uint totalEntries, int count);
+}

@@ -1,0 +1,8 @@
+namespace Obtanix.Sid
+{
+  public enum SecurityProtocolType
+  {
+    Servlink = 1,
+    DeviceAsPasswordDatabase
+  }
+}

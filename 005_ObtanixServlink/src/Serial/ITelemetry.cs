@@ -1,0 +1,11 @@
+using System;
+
+namespace Obtanix.Servlink.Serial
+{
+    public interface ITelemetry : IDisposable
+    {
+        void UnhandledException(Exception e);
+
+        void SharedConnectionUsed();
+    }
+}
