@@ -5,7 +5,9 @@ namespace Obtanix.Sid
     ReadOnly = LegacyAccessType.ReadOnly,
     ReadWrite = LegacyAccessType.ReadWrite,
     DeviceOnlyWrite = LegacyAccessType.DeviceOnlyWrite,
-    ProgramOnlyWrite = LegacyAccessType.HiddenWrite
+    ProgramOnlyWrite = LegacyAccessType.HiddenWrite,
+    Execute,
+    None
   }
 
   internal enum LegacyAccessType

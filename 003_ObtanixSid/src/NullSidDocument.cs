@@ -68,5 +68,17 @@ namespace Obtanix.Sid
         public FunctionCommandDescriptor LockIOCommand => null;
 
         public FunctionCommandDescriptor SaveValuesCommand => null;
+
+        public SecurityDescriptor SecurityDescriptor => null;
+
+        public IDictionary GroupDescriptors => new Hashtable();
+
+        public IFunctionDescriptor NonVolatileGroupSaveFunction => null;
+
+        public FunctionDescriptor NonVolatileGroupPrepareFunction => null;
+
+        public uint[] NonVolatileGroupIds => new uint[0];
+
+        public bool IsMostSignificantByteFirst => true;
     }
 }

@@ -4,6 +4,8 @@ namespace Obtanix.Sid
   {
     Yes,
     No,
-    Undefined // if the SID specification does not specify this
+    Undefined, // if the SID specification does not specify this
+    Unrestricted,
+    Never
   }
 }

@@ -7,6 +7,16 @@ namespace Obtanix.Sid
     {
         public IEnumerable<ParameterDifferenceType> Differences => _differences.Distinct().AsEnumerable();
 
+        public void ParameterAdded(IParameterDescriptor referenceParameterDescriptor)
+        {
+            _differences.Add(ParameterDifferenceType.DataType);
+        }
+
+        public void ParameterRemoved(IParameterDescriptor otherParameterDescriptor)
+        {
+            _differences.Add(ParameterDifferenceType.DataType);
+        }
+
         public void ParameterChanged(IParameterDescriptor referenceParameterDescriptor, IParameterDescriptor otherParameterDescriptor, IEnumerable<ParameterDifferenceType> differences)
         {
             _differences.AddRange(differences);

@@ -276,7 +276,7 @@ namespace Obtanix.Sid
 
         public List<CommandSecurityLevelDescriptor> CommandSecurityLevelDescriptors
         {
-            get { return SecurityDescriptor.CommandSecurityLevelDescriptors; }
+            get { ParseDescriptors(); return _commandSecurityLevelDescriptors; }
         }
 
         public bool SupportsServlinkSecurity

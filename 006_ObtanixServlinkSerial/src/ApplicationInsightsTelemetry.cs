@@ -30,7 +30,7 @@ namespace Obtanix.Servlink.Serial
             _telemetryClient = new TelemetryClient();
 
             _telemetryClient.Context.User.Id = BitConverter.ToInt32(
-                 System.Security.Cryptography.SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(Environment.UserName + "." + Environment.MachineName)), 0).ToString("x");
+                 System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(Environment.UserName + "." + Environment.MachineName)), 0).ToString("x");
 
             _telemetryClient.Context.Session.Id = Guid.NewGuid().ToString();
             _telemetryClient.Context.Device.OperatingSystem = Environment.OSVersion.ToString();

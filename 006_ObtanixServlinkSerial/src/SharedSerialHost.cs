@@ -18,6 +18,7 @@ namespace Obtanix.Servlink.Serial
 
             _firstUseTimer = new System.Timers.Timer(FirstUseTimeout.TotalMilliseconds);
             _firstUseTimer.Elapsed += _firstUseTimer_Elapsed;
+            _firstUseTimer.Start();
         }
 
         public void Dispose()

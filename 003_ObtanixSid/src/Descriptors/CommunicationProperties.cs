@@ -113,6 +113,10 @@ namespace Obtanix.Sid.Descriptors
             this._xcpAddress = xcpAddress;
 		}
 
+		public CommunicationProperties(uint servlinkHandle) : this(servlinkHandle, null, null)
+		{
+		}
+
 		#endregion
 
 		#region ToSid

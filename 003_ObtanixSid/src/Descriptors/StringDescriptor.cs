@@ -352,7 +352,7 @@ namespace Obtanix.Sid.Descriptors
       /// <returns>The encoding.</returns>
       public string EncodingAsSidString()
       {
-         return Utility.EncodingMap.GetEncodingString(_encoding);
+         return EncodingMap.GetEncodingString(_encoding);
       }
 
       /// <summary>

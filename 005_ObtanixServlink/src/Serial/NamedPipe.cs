@@ -177,6 +177,7 @@ namespace Obtanix.Servlink.Serial
         {
             _connectionTimeout = connectionTimout;
             _process = process;
+            _process.EnableRaisingEvents = true;
             _process.Exited += ProcessExited;
         }
         public static NamedPipeClient Create(System.Diagnostics.Process process, int connectionTimeout, SynchronizationContext synchronizationContext)
@@ -270,7 +271,7 @@ namespace Obtanix.Servlink.Serial
             {
                 if (_clientStream is not null && _clientStream.IsConnected)
                 {
-                    _clientStream?.WaitForPipeDrain();
+                    if (OperatingSystem.IsWindows()) { _clientStream?.WaitForPipeDrain(); }
                     _clientStream?.Close();
                 }
                 _clientStream?.Dispose();
@@ -316,8 +317,8 @@ namespace Obtanix.Servlink.Serial
                 {
                     _clientStream = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                     _clientStream.Connect(_connectionTimeout);
-                    _streamReader = new StreamReader(_clientStream, Encoding.UTF8);
-                    _streamWriter = new StreamWriter(_clientStream, Encoding.UTF8);
+                    _streamReader = new StreamReader(_clientStream, System.Text.Encoding.UTF8);
+                    _streamWriter = new StreamWriter(_clientStream, System.Text.Encoding.UTF8);
                    _connectionState = ConnectionState.Connected;
                     while (_clientStream is not null && _clientStream.IsConnected)
                     {
@@ -326,7 +327,7 @@ namespace Obtanix.Servlink.Serial
                             var line = await _streamReader.ReadLineAsync();
                             if (line is null)
                             {
-                                continue;
+                                break;
                             }
                             var command = _commandFactory.CreateCommand(line);
                             if (command is not null)
@@ -439,14 +440,15 @@ namespace Obtanix.Servlink.Serial
             {
                 try
                 {
-                    _serverStream = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+                    _serverStream = new NamedPipeServerStream(PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     await _serverStream.WaitForConnectionAsync();
                     Connected?.Invoke(this);
-                    _streamReader = new StreamReader(_serverStream, Encoding.UTF8);
-                    _streamWriter = new StreamWriter(_serverStream, Encoding.UTF8);
+                    _streamReader = new StreamReader(_serverStream, System.Text.Encoding.UTF8);
+                    _streamWriter = new StreamWriter(_serverStream, System.Text.Encoding.UTF8);
                     while (_serverStream is not null && _serverStream.IsConnected)
                     {
                         var line = await _streamReader.ReadLineAsync();
+                        if (line is null) { break; }
                         if (line is not null)
                         {
                             var command = _commandFactory.CreateCommand(line);

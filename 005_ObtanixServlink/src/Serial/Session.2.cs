@@ -22,6 +22,8 @@ namespace Obtanix.Servlink.Serial
         DeviceInitiatedResend,
         FramingError,
         UnexpectedMessage,
-        Debugging
+        Debugging,
+        Warning,
+        Error
     }
 }

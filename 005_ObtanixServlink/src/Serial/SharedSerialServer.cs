@@ -40,6 +40,7 @@ namespace Obtanix.Servlink.Serial
             service.Connected -= ServiceConnected;
             service.Disposed -= ServiceDisposed;
             service.CommandReceived -= CommandReceived;
+            _synchronizationContext.Post(state => CloseSession(service), null);
             _namedPipeServices.Remove(service);
             if(_namedPipeServices.Count == 0 && !_disposing)
             {
