@@ -46,9 +46,17 @@ namespace SOSServiceConfig
             var ret = 0;
             foreach (var process in processes)
             {
+               // Mono reads the name on demand and throws for a process that has exited since the
+               // snapshot; such a process is not counted.
+               try
+               {
                if (process.ProcessName == ServiceConfig.SOS)
                {
                   ret++;
+               }
+               }
+               catch (InvalidOperationException)
+               {
                }
             }
 
@@ -63,7 +71,8 @@ namespace SOSServiceConfig
       private static void Main(string[] arguments)
       {
          Application.EnableVisualStyles();
-         Application.SetCompatibleTextRenderingDefault(false);
+         // Mono's GDI text path draws nothing in the bordered AutoSize labels, so Mono keeps GDI+.
+         Application.SetCompatibleTextRenderingDefault(Type.GetType("Mono.Runtime") != null);
 
          if (IsRunningAsAdministrator)
          {

@@ -10,7 +10,7 @@ using Obtanix.Utility;
 
 namespace Obtanix.Sid.Descriptors
 {
-    [JsonObject(MemberSerialization.OptOut)]
+    [JsonObject(MemberSerialization.OptIn)]
     [Serializable]
     public class StructureDescriptor : ICompoundDataTypeDescriptor, IDataTypeDescriptor, IEquatable<StructureDescriptor>
     {
@@ -59,6 +59,7 @@ namespace Obtanix.Sid.Descriptors
             : this(null, Array.ConvertAll(fieldTypes, fieldType => new StructureFieldDescriptor(string.Empty, fieldType, string.Empty)))
         { }
 
+        [JsonProperty(PropertyName = "Name")]
         public ParameterName Name { get; private set; }
 
         public IList<StructureFieldDescriptor> Fields => _fields;

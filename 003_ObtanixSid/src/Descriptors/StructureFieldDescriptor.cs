@@ -7,7 +7,7 @@ using Obtanix.Utility;
 
 namespace Obtanix.Sid.Descriptors
 {
-    [JsonObject(MemberSerialization.OptOut)]
+    [JsonObject(MemberSerialization.OptIn)]
     [Serializable]
     public class StructureFieldDescriptor
     {

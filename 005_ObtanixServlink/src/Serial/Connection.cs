@@ -81,7 +81,7 @@ namespace Obtanix.Servlink.Serial
                 }
                 else
                 {
-                    exchange.Abort();
+                    _queued.Remove(exchange);
                 }
             }
         }
