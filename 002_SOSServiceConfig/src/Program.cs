@@ -50,10 +50,10 @@ namespace SOSServiceConfig
                // snapshot; such a process is not counted.
                try
                {
-               if (process.ProcessName == ServiceConfig.SOS)
-               {
-                  ret++;
-               }
+                  if (process.ProcessName == ServiceConfig.SOS)
+                  {
+                     ret++;
+                  }
                }
                catch (InvalidOperationException)
                {

@@ -53,7 +53,7 @@ namespace Obtanix.Sid
         {
             foreach (System.Collections.DictionaryEntry entry in _encodingMap)
             {
-                if (entry.Value.GetType().Equals(encoding.GetType()))
+                if (((Encoding)entry.Value).CodePage == encoding.CodePage)
                     return (string)entry.Key;
             }
             return String.Empty;

@@ -112,6 +112,8 @@ namespace SidExample
                 new KeyValuePair<IParameterDescriptor, string>( Parameter( sid, "Flow Rate" ), "12.5" ),
                 new KeyValuePair<IParameterDescriptor, string>( Parameter( sid, "Running" ), "true" ),
                 new KeyValuePair<IParameterDescriptor, string>( Parameter( sid, "Status" ), "45" ),
+                new KeyValuePair<IParameterDescriptor, string>( Parameter( sid, "Gain" ), "-1.25" ),
+                new KeyValuePair<IParameterDescriptor, string>( Parameter( sid, "Last Service" ), "1714566600 250" ),
                 new KeyValuePair<IParameterDescriptor, string>( (ParameterDescriptor)sid.ArrayDescriptors[new ParameterName( "Zone Temperatures" )], "215 -30 400" ),
                 new KeyValuePair<IParameterDescriptor, string>( sid.StructureParameterDescriptors[new ParameterName( "Alarm Limits" )], "-10 80" ),
             };
@@ -121,7 +123,7 @@ namespace SidExample
                 TextValue value = type.CreateValue( pair.Value );
                 byte[] msbFirst = ToDevice( type, value, false );
                 byte[] lsbFirst = ToDevice( type, value, true );
-                Console.WriteLine( "{0,-18} {1,-12} -> {2} | {3} -> {4} | {5}", pair.Key.Name, pair.Value, Hex( msbFirst ), Hex( lsbFirst ),
+                Console.WriteLine( "{0,-18} {1,-14} -> {2} | {3} -> {4} | {5}", pair.Key.Name, pair.Value, Hex( msbFirst ), Hex( lsbFirst ),
                                    FromDevice( type, msbFirst, false ), FromDevice( type, lsbFirst, true ) );
             }
 
@@ -160,7 +162,7 @@ namespace SidExample
                                speed.Decrement( new TextValue( "1500" ), null, Invariant, speed.MaximumPercentageChange ),
                                speed.Increment( new TextValue( "7" ), null, Invariant, speed.MaximumPercentageChange ) );
             Console.WriteLine( "Flow Rate 12.5: format F2 \"{0}\", step up {1}", flow.Format( new TextValue( "12.5" ), "F2", Invariant ),
-                               flow.Increment( new TextValue( "12.5" ), null, Invariant, flow.MaximumPercentageChange ) );
+                               flow.Increment( new TextValue( "12.5" ), "G6", Invariant, flow.MaximumPercentageChange ) );
             try
             {
                 Parameter( sid, "Pump Name" ).DataTypeDescriptor.CreateValue( "Main pump no. 7" );
@@ -212,15 +214,19 @@ namespace SidExample
         private static void WriteXmlFragment( SidDocument sid )
         {
             Section( "CommunicationProperties back to XML" );
-            var text = new StringWriter();
-            using( var writer = new XmlTextWriter( text ) )
+            var all = new CommunicationProperties( 42u, 7u, 0x2000u );
+            foreach( CommunicationProperties properties in new[] { Parameter( sid, "Speed Setpoint" ).CommunicationProperties, all } )
             {
-                Parameter( sid, "Speed Setpoint" ).CommunicationProperties.Write( writer );
+                var text = new StringWriter();
+                using( var writer = new XmlTextWriter( text ) )
+                {
+                    properties.Write( writer );
+                }
+                Console.WriteLine( text );
             }
-            Console.WriteLine( text );
             var fragment = new XmlDocument();
             XmlElement item = fragment.CreateElement( "DataItem" );
-            new CommunicationProperties( 42u, 7u, 0x2000u ).InsertIntoSid( fragment, item );
+            all.InsertIntoSid( fragment, item );
             Console.WriteLine( item.OuterXml );
         }
 
@@ -272,7 +278,8 @@ namespace SidExample
 
         private static string TypeName( IDataTypeDescriptor type )
         {
-            return type is StringDescriptor s ? "String" + s.MaxSize : type is EnumeratedIntegerDescriptor e ? "Enum" + e.Size : type.ToString();
+            return type is StringDescriptor s ? "String" + s.MaxSize : type is EnumeratedIntegerDescriptor e ? "Enum" + e.Size
+                 : type is FixedRealDescriptor ? "Fixed16" : type is WgTimeDescriptor ? "WgTime" : type.ToString();
         }
 
         private static byte[] Gzip( byte[] data )

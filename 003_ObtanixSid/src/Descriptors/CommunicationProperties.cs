@@ -174,6 +174,13 @@ namespace Obtanix.Sid.Descriptors
 				fileWriter.WriteAttributeString("Multiplexor", XmlConvert.ToString(this._canOpenMultiplexor.Value));
 				fileWriter.WriteEndElement();
 			}
+
+			if (this._xcpAddress.HasValue)
+			{
+				fileWriter.WriteStartElement("XCP");
+				fileWriter.WriteAttributeString("Address", XmlConvert.ToString(this._xcpAddress.Value));
+				fileWriter.WriteEndElement();
+			}
 			fileWriter.WriteEndElement();
 		}
 

@@ -199,7 +199,7 @@ namespace Obtanix.Servlink.Serial
         {
             InvokeCallbackAsynch(async () =>
             {
-                foreach (var service in _namedPipeServices)
+                foreach (var service in _namedPipeServices.ToArray())
                 {
                     if (service.IsConnected)
                     {
@@ -214,7 +214,7 @@ namespace Obtanix.Servlink.Serial
             InvokeCallbackAsynch(async () =>
             {
                 _exchangesByService.Clear();
-                foreach (var service in _namedPipeServices)
+                foreach (var service in _namedPipeServices.ToArray())
                 {
                     if (service.IsConnected)
                     {
@@ -228,7 +228,7 @@ namespace Obtanix.Servlink.Serial
         {
             InvokeCallbackAsynch(async () =>
             {
-                foreach (var service in _namedPipeServices)
+                foreach (var service in _namedPipeServices.ToArray())
                 {
                     if (service.IsConnected)
                     {
@@ -242,7 +242,7 @@ namespace Obtanix.Servlink.Serial
         {
             InvokeCallbackAsynch(async () =>
             {
-                foreach (var service in _namedPipeServices)
+                foreach (var service in _namedPipeServices.ToArray())
                 {
                     if (service.IsConnected)
                     {

@@ -52,6 +52,8 @@ namespace Obtanix.Sid
         [ TestCase( "Pump Name", "Pump 1", "50 75 6D 70 20 31 00 00 00 00 00 00 00", "50 75 6D 70 20 31 00 00 00 00 00 00 00" ) ]
         [ TestCase( "Flow Rate", "12.5", "41 48 00 00", "00 00 48 41" ) ]
         [ TestCase( "Running", "1", "01", "01" ) ]
+        [ TestCase( "Gain", "-1.25", "FF FE C0 00", "00 C0 FE FF" ) ]
+        [ TestCase( "Last Service", "1714566600 250", "66 32 35 C8 00 00 00 FA", "C8 35 32 66 FA 00 00 00" ) ]
         [ TestCase( "Alarm Limits", "-10 80", "FF F6 00 50", "F6 FF 50 00" ) ]
         public void ValueConvertsToDeviceBytesAndBack( string name, string text, string mostSignificantFirst, string leastSignificantFirst )
         {
@@ -180,15 +182,16 @@ namespace Obtanix.Sid
             Assert.AreEqual( new ApplicationIdentifier( "PUMP CONTROLLER 5418/A", ".sid" ), identifier );
 
             Assert.AreEqual( "ASCII", ( ( StringDescriptor )Parameter( "Pump Name" ).DataTypeDescriptor ).EncodingAsSidString() );
-            var wide = new StringDescriptor( Xml( "<String MaximumSize=\"20\" Encoding=\"UTF-16LE\" />" ), true, 22 );
-            Assert.AreEqual( "UTF-16LE", wide.EncodingAsSidString() );
+            var wide = new StringDescriptor( Xml( "<String MaximumSize=\"20\" Encoding=\"UTF-16BE\" />" ), true, 22 );
+            Assert.AreEqual( "UTF-16BE", wide.EncodingAsSidString() );
             Assert.AreEqual( 22, wide.ByteCount );
             Assert.AreEqual( 30, new StringDescriptor( Xml( "<String MaximumSize=\"32\" Encoding=\"UTF-16LE\" />" ), true, 21 ).MaxSize );
             var bytes = new byte[ 6 ];
             wide.WriteValueToStream( new TextValue( "Hi" ), new MemoryDataStream( bytes, true, false ) );
-            Assert.AreEqual( "48 00 69 00 00 00", Hex( bytes ) );
+            Assert.AreEqual( "00 48 00 69 00 00", Hex( bytes ) );
             Assert.AreEqual( "Hi", wide.ReadValueFromStream( new MemoryDataStream( bytes, false, false ) ).ToString() );
-            Assert.IsTrue( EncodingMap.GetEncoding( "UTF-16BE" ).GetBytes( "A" ).SequenceEqual( new byte[] { 0, 0x41 } ) );
+            var utf8 = new StringDescriptor( Xml( "<String MaximumSize=\"20\" Encoding=\"UTF-8\" />" ), true, 22 );
+            Assert.AreEqual( "UTF-8", JsonConvert.DeserializeObject< StringDescriptor >( JsonConvert.SerializeObject( utf8 ) ).EncodingAsSidString() );
             Assert.Throws< FormatException >( () => EncodingMap.GetEncoding( "EBCDIC" ) );
         }
 
@@ -206,23 +209,31 @@ namespace Obtanix.Sid
             }
         }
 
-        [ Test ]
-        public void WritesCommunicationPropertiesAsXml()
+        private static string Written( CommunicationProperties properties, string elementName )
         {
             var text = new StringWriter();
             using( var writer = new XmlTextWriter( text ) )
             {
-                Parameter( "Speed Setpoint" ).CommunicationProperties.Write( writer );
+                properties.Write( elementName, writer );
             }
-            Assert.AreEqual( "<CommunicationProperties><Servlink Handle=\"1\" /></CommunicationProperties>", text.ToString() );
+            return text.ToString();
+        }
+
+        [ Test ]
+        public void WritesCommunicationPropertiesAsXml()
+        {
+            Assert.AreEqual( "<CommunicationProperties><Servlink Handle=\"1\" /></CommunicationProperties>",
+                             Written( Parameter( "Speed Setpoint" ).CommunicationProperties, "CommunicationProperties" ) );
+            var all = new CommunicationProperties( 42u, 7u, 0x2000u );
+            const string children = "<Servlink Handle=\"42\" /><CANopen Multiplexor=\"7\" /><XCP Address=\"8192\" />";
+            string written = Written( all, "StateCommunicationProperties" );
+            Assert.AreEqual( "<StateCommunicationProperties>" + children + "</StateCommunicationProperties>", written );
+            Assert.AreEqual( all, CommunicationProperties.Parse( Xml( written ) ) );
 
             var document = new XmlDocument();
             XmlElement item = document.CreateElement( "StructureItem" );
-            var all = new CommunicationProperties( 42u, 7u, 0x2000u );
-            XmlElement fragment = all.InsertIntoSid( document, item );
-            Assert.AreEqual( "<StructureItem><CommunicationProperties><Servlink Handle=\"42\" /><CANopen Multiplexor=\"7\" /><XCP Address=\"8192\" /></CommunicationProperties></StructureItem>",
-                             item.OuterXml );
-            Assert.AreEqual( all, CommunicationProperties.Parse( fragment ) );
+            all.InsertIntoSid( document, item );
+            Assert.AreEqual( "<StructureItem><CommunicationProperties>" + children + "</CommunicationProperties></StructureItem>", item.OuterXml );
             Assert.IsNull( CommunicationProperties.Parse( Xml( "<CommunicationProperties><Other /></CommunicationProperties>" ) ) );
         }
 

@@ -60,7 +60,7 @@ namespace Obtanix.Sid
                 Assert.AreEqual( 22, sid.SchemaVersion );
                 Assert.AreEqual( 32, sid.HandleSize );
                 Assert.IsTrue( sid.IsMostSignificantByteFirst );
-                Assert.AreEqual( 14, sid.ParameterDescriptors.Count );
+                Assert.AreEqual( 16, sid.ParameterDescriptors.Count );
                 Assert.AreEqual( fromFile, sid );
             }
         }
@@ -69,8 +69,8 @@ namespace Obtanix.Sid
         public void ListsEveryDefinition()
         {
             SidDocument sid = Load();
-            CollectionAssert.AreEqual( new[] { "Alarm Limits.High", "Alarm Limits.Low", "Flow Rate", "Operating Mode", "Pressure", "Pressure Raw", "Pump Name", "Running",
-                                               "Speed Setpoint", "Status", "Status-Alarm", "Status-Mode", "Status-Stage", "Temperature Offset" },
+            CollectionAssert.AreEqual( new[] { "Alarm Limits.High", "Alarm Limits.Low", "Flow Rate", "Gain", "Last Service", "Operating Mode", "Pressure", "Pressure Raw",
+                                               "Pump Name", "Running", "Speed Setpoint", "Status", "Status-Alarm", "Status-Mode", "Status-Stage", "Temperature Offset" },
                                        Names( sid.ParameterDescriptors.Keys ) );
             CollectionAssert.AreEqual( new[] { "Zone Temperatures" }, Names( sid.ArrayDescriptors.Keys ) );
             Assert.AreEqual( 3, ( ( ArrayDescriptor )( ( ParameterDescriptor )sid.ArrayDescriptors[ new ParameterName( "Zone Temperatures" ) ] ).DataTypeDescriptor ).Size );
@@ -95,6 +95,36 @@ namespace Obtanix.Sid
             Assert.IsTrue( sid.SupportsGroups );
             Assert.IsTrue( group.IncludesParameter( new ParameterName( "Operating Mode" ) ) );
             Assert.IsFalse( group.IncludesParameter( new ParameterName( "Pump Name" ) ) );
+        }
+
+        [ Test ]
+        public void ListsNamespacesConstantsLookupTablesAndEventStatus()
+        {
+            SidDocument sid = FromText( MinimalSid.Replace( "<DataItem Name=\"Kept\"",
+                "<Namespace Name=\"Drive\"><Constant Name=\"Poles\"><Integer Size=\"8\" IsSigned=\"false\" /><Value>4</Value><Units>poles</Units></Constant>" +
+                "<Namespace Name=\"Curve\"><DataItem Name=\"Input\" Handle=\"40\" Access=\"ReadWrite\"><Integer Size=\"16\" IsSigned=\"false\" /></DataItem>" +
+                "<DataItem Name=\"Points\" Handle=\"41\" Access=\"ReadWrite\"><Array Size=\"3\"><Integer Size=\"16\" IsSigned=\"false\" /></Array></DataItem>" +
+                "<DataItem Name=\"Output\" Handle=\"42\" Access=\"ReadWrite\"><Array Size=\"3\"><Integer Size=\"16\" IsSigned=\"true\" /></Array></DataItem></Namespace></Namespace>" +
+                "<LookupTable OutputArray=\"Drive.Curve.Output\"><Index Name=\"Drive.Curve.Points\" Input=\"Drive.Curve.Input\" /></LookupTable>" +
+                "<EventStatus Name=\"Faults\" Handle=\"50\" StateHandle=\"51\" CommandHandle=\"52\" SelectorHandle=\"53\">" +
+                "<Attribute Name=\"Severity\" IsConst=\"true\"><Integer Size=\"8\" IsSigned=\"false\" /></Attribute>" +
+                "<Attribute Name=\"Count\" IsConst=\"false\"><Integer Size=\"16\" IsSigned=\"false\" /></Attribute>" +
+                "<Event Identifier=\"1\" Name=\"Overheat\"><Constant>3</Constant></Event><Event Identifier=\"2\" Name=\"Dry run\"><Constant>2</Constant></Event></EventStatus>" +
+                "<DataItem Name=\"Kept\"" ) );
+            var poles = ( ConstantDescriptor )sid.ConstantDescriptors[ new ParameterName( "Drive.Poles" ) ];
+            Assert.AreEqual( "4 poles", poles.Value + " " + poles.Units );
+            CollectionAssert.AreEqual( new[] { "Also Kept", "Drive.Curve.Input", "Kept" }, Names( sid.ParameterDescriptors.Keys ) );
+            CollectionAssert.AreEqual( new[] { "Drive.Curve.Output", "Drive.Curve.Points" }, Names( sid.ArrayDescriptors.Keys ) );
+            var table = ( LookupTableDescriptor )sid.LookupTableDescriptors[ new ParameterName( "Drive.Curve.Output" ) ];
+            Assert.AreEqual( "Drive.Curve.Points", table.IndexArrayDescriptors.Single().Name.ToString() );
+            Assert.AreEqual( "Drive.Curve.Input", table.InputParameterNames.Single().ToString() );
+
+            var faults = ( EventStatusDescriptor )sid.EventStatusDescriptors[ new ParameterName( "Faults" ) ];
+            CollectionAssert.AreEqual( new uint?[] { 50, 51, 52, 53 }, new[] { faults.CommunicationProperties, faults.StateCommunicationProperties,
+                                                                              faults.CommandCommunicationProperties, faults.SelectorCommunicationProperties }.Select( c => c.ServlinkHandle ) );
+            CollectionAssert.AreEqual( new[] { "ID", "Event", "Severity", "Count" }, faults.Attributes.Select( a => a.Name ) );
+            Assert.AreEqual( 2, faults.Events.Length );
+            CollectionAssert.AreEqual( new[] { "Reset", "Reset All" }, faults.Commands.Select( c => c.Name ) );
         }
 
         private sealed class RecordingCallback : ISidDifferencesCallback
@@ -142,7 +172,7 @@ namespace Obtanix.Sid
         public void ReadsSettingsNonVolatileSecurityAndXcpPolicy()
         {
             SidDocument sid = Load();
-            CollectionAssert.AreEquivalent( new[] { "Alarm Limits", "Alarm Limits.High", "Alarm Limits.Low", "Operating Mode", "Pressure", "Pressure Raw", "Pump Name",
+            CollectionAssert.AreEquivalent( new[] { "Alarm Limits", "Alarm Limits.High", "Alarm Limits.Low", "Gain", "Operating Mode", "Pressure", "Pressure Raw", "Pump Name",
                                                     "Speed Setpoint", "Temperature Offset" },
                                             sid.Settings.Select( s => s.Name.ToString() ) );
             Assert.IsFalse( sid.AllowSettingsGroupCombinations );
