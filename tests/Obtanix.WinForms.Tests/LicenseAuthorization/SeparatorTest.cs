@@ -56,5 +56,26 @@ namespace Obtanix.WinForms.Tests.LicenseAuthorization
         {
             AssertEtch("Licence");
         }
+
+        [Test]
+        public void VerticalEtchRunsDownTwoPixelsInFromTheRightEdgeAndIgnoresTheTitle()
+        {
+            using (Separator separator = new Separator())
+            using (Bitmap bitmap = new Bitmap(10, 40))
+            {
+                separator.Size = bitmap.Size;
+                separator.Orientation = Separator.Directions.Vertical;
+                separator.LineColor = Color.Blue;
+                separator.Text = "Licence";
+                separator.DrawToBitmap(bitmap, new Rectangle(Point.Empty, bitmap.Size));
+
+                for (int y = 1; y < bitmap.Height; y++)
+                {
+                    Assert.AreEqual(Color.Blue.ToArgb(), bitmap.GetPixel(8, y).ToArgb(), "line at y={0}", y);
+                    Assert.AreEqual(SystemColors.ControlLightLight.ToArgb(), bitmap.GetPixel(9, y).ToArgb(), "highlight at y={0}", y);
+                }
+                Assert.AreEqual(40, separator.Height);
+            }
+        }
     }
 }
