@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using NUnit.Framework;
+using Obtanix.Servlink.Serial;
+
+namespace Obtanix.Tests.Servlink
+{
+    /// <summary>
+    /// socat's pty pair, the device stand-in on one end (answering only at 19200 baud), an in-process
+    /// SharedSerialServer on the other end, and SharedSerialClient sessions through the named pipe.
+    /// </summary>
+    [TestFixture]
+    public class SharedSerialEndToEndTest
+    {
+        static readonly int[] BaudRates = { 9600, 19200 };
+        string _directory;
+        Process _socat;
+        Process _device;
+        DispatcherThread _serverThread;
+        DispatcherThread _clientThread;
+        SharedSerialServer _server;
+        CountingTelemetry _telemetry;
+
+        string HostPort => Path.Combine(_directory, "host");
+
+        [SetUp]
+        public void SetUp()
+        {
+            _directory = Directory.CreateTempSubdirectory("servlink").FullName;
+            var devicePort = Path.Combine(_directory, "device");
+            _socat = Start("socat", $"pty,raw,echo=0,link={HostPort}", $"pty,raw,echo=0,link={devicePort}");
+            for (var ii = 0; ii < 50 && !(File.Exists(HostPort) && File.Exists(devicePort)); ++ii)
+            {
+                Thread.Sleep(100);
+            }
+            _device = Start(Path.Combine(TestContext.CurrentContext.TestDirectory, "ServlinkDevice"), devicePort, "--baud", "19200", "--peer", HostPort);
+            _telemetry = new CountingTelemetry();
+            _serverThread = new DispatcherThread();
+            _clientThread = new DispatcherThread();
+            _server = _serverThread.Invoke(() => new SharedSerialServer(() => _telemetry));
+        }
+
+        [TearDown]
+        public void TearDown()
+        {
+            // a server disposed under a client still connected cancels the commands it awaits
+            _serverThread.WaitFor(() => _server.AllClientsDisconnected);
+            _serverThread.Invoke(() => { _server.Dispose(); return 0; });
+            _serverThread.Dispose();
+            _clientThread.Dispose();
+            _device.Kill();
+            _socat.Kill();
+            _device.WaitForExit();
+            _socat.WaitForExit();
+            Directory.Delete(_directory, true);
+        }
+
+        static Process Start(string program, params string[] arguments)
+        {
+            var process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, RedirectStandardError = true });
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
+        SharedSerialClient OpenSession(BlockingCollection<string> events)
+        {
+            var client = new SharedSerialClient(Process.GetCurrentProcess(), 3000, _clientThread.Context);
+            client.Connected += (isOwner, maxExchangeCount, maxInByteCount, maxOutByteCount) => events.Add($"Connected {isOwner} {maxExchangeCount} {maxInByteCount} {maxOutByteCount}");
+            client.BaudRateChanged += baudRate => events.Add($"BaudRateChanged {baudRate}");
+            client.MessagesExchanged += (exchangeId, reply, whenCompleted) => events.Add($"MessagesExchanged {exchangeId} {BitConverter.ToString(reply)}");
+            client.OwnershipAcquired += () => events.Add("OwnershipAcquired");
+            client.CommandFailed += message => events.Add("CommandFailed " + message);
+            client.OpenSession(HostPort, BaudRates).Wait();
+            return client;
+        }
+
+        static string Next(BlockingCollection<string> events)
+        {
+            return events.TryTake(out var next, 10000) ? next : "nothing";
+        }
+
+        [Test]
+        public void SessionFindsTheBaudRateAndExchangesMessages()
+        {
+            var events = new BlockingCollection<string>();
+            var client = OpenSession(events);
+            Assert.AreEqual("BaudRateChanged 19200", Next(events));
+            Assert.AreEqual("Connected True 3 1024 1024", Next(events));
+
+            // the device replies with the request's bytes reversed; 03 and 10 are stuffed on the wire
+            client.ExchangeMessages(1, new byte[] { 0x01, 0x02, 0x03 }, 2, 3, 250).Wait();
+            client.ExchangeMessages(2, new byte[] { 0x10, 0x20 }, 2, 3, 250).Wait();
+            CollectionAssert.AreEquivalent(new[] { "MessagesExchanged 1 03-02-01", "MessagesExchanged 2 20-10" }, new[] { Next(events), Next(events) });
+            client.Close();
+        }
+
+        [Test]
+        public void SecondClientSharesTheSessionAndTakesOwnershipWhenTheFirstLeaves()
+        {
+            var firstEvents = new BlockingCollection<string>();
+            var first = OpenSession(firstEvents);
+            Assert.AreEqual("BaudRateChanged 19200", Next(firstEvents));
+            StringAssert.StartsWith("Connected True", Next(firstEvents));
+
+            var secondEvents = new BlockingCollection<string>();
+            var second = OpenSession(secondEvents);
+            StringAssert.StartsWith("Connected False", Next(secondEvents));
+            Assert.AreEqual(1, _serverThread.Invoke(() => _telemetry.SharedConnectionCount));
+
+            first.Close();
+            Assert.AreEqual("OwnershipAcquired", Next(secondEvents));
+            second.ExchangeMessages(1, new byte[] { 0x05, 0x06 }, 2, 3, 250).Wait();
+            Assert.AreEqual("MessagesExchanged 1 06-05", Next(secondEvents));
+            second.Close();
+        }
+    }
+}
