@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using NUnit.Framework;
 using Obtanix.Servlink.Serial;
@@ -36,7 +38,7 @@ namespace Obtanix.Tests.Servlink
             {
                 Thread.Sleep(100);
             }
-            _device = Start(Path.Combine(TestContext.CurrentContext.TestDirectory, "ServlinkDevice"), devicePort, "--baud", "19200", "--peer", HostPort);
+            StartDevice();
             _telemetry = new CountingTelemetry();
             _serverThread = new DispatcherThread();
             _clientThread = new DispatcherThread();
@@ -58,6 +60,11 @@ namespace Obtanix.Tests.Servlink
             Directory.Delete(_directory, true);
         }
 
+        void StartDevice(params string[] switches)
+        {
+            _device = Start(Path.Combine(TestContext.CurrentContext.TestDirectory, "ServlinkDevice"), new[] { Path.Combine(_directory, "device"), "--baud", "19200", "--peer", HostPort }.Concat(switches).ToArray());
+        }
+
         static Process Start(string program, params string[] arguments)
         {
             var process = Process.Start(new ProcessStartInfo(program, arguments) { RedirectStandardOutput = true, RedirectStandardError = true });
@@ -74,6 +81,8 @@ namespace Obtanix.Tests.Servlink
             client.MessagesExchanged += (exchangeId, reply, whenCompleted) => events.Add($"MessagesExchanged {exchangeId} {BitConverter.ToString(reply)}");
             client.OwnershipAcquired += () => events.Add("OwnershipAcquired");
             client.CommandFailed += message => events.Add("CommandFailed " + message);
+            client.Reconnecting += () => events.Add("Reconnecting");
+            client.DiagnosticEvent += (diagnosticEvent, message) => events.Add("DiagnosticEvent " + diagnosticEvent);
             client.OpenSession(HostPort, BaudRates).Wait();
             return client;
         }
@@ -81,6 +90,21 @@ namespace Obtanix.Tests.Servlink
         static string Next(BlockingCollection<string> events)
         {
             return events.TryTake(out var next, 10000) ? next : "nothing";
+        }
+
+        /// <summary>
+        /// The events up to and including the first that starts with prefix; fails if none comes.
+        /// </summary>
+        static string Until(BlockingCollection<string> events, string prefix)
+        {
+            var seen = new List<string>();
+            do
+            {
+                seen.Add(Next(events));
+            }
+            while (!seen.Last().StartsWith(prefix) && seen.Last() != "nothing");
+            StringAssert.StartsWith(prefix, seen.Last(), string.Join(", ", seen));
+            return string.Join(", ", seen);
         }
 
         [Test]
@@ -116,6 +140,55 @@ namespace Obtanix.Tests.Servlink
             second.ExchangeMessages(1, new byte[] { 0x05, 0x06 }, 2, 3, 250).Wait();
             Assert.AreEqual("MessagesExchanged 1 06-05", Next(secondEvents));
             second.Close();
+        }
+
+        [Test]
+        public void SessionReconnectsOnRequestAndAfterTheLinkFails()
+        {
+            _device.Kill();
+            _device.WaitForExit();
+            StartDevice("--silent-after", "1", "--silent-for", "2");
+            var events = new BlockingCollection<string>();
+            var client = OpenSession(events);
+            Until(events, "Connected True");
+
+            client.ReconnectSession().Wait();
+            Until(events, "Reconnecting");
+            Until(events, "Connected True");
+
+            // the device answers one message, then stays silent for two seconds: the next one is
+            // resent, fails past its retry limit, and the session connects again
+            client.ExchangeMessages(1, new byte[] { 0x01 }, 2, 3, 250).Wait();
+            Until(events, "MessagesExchanged 1 01");
+            client.ExchangeMessages(2, new byte[] { 0x02 }, 0.3f, 1, 250).Wait();
+            Until(events, "DiagnosticEvent Resend");
+            Until(events, "Reconnecting");
+            Until(events, "Connected True");
+            client.Close();
+        }
+
+        [Test]
+        public void AbortedExchangeIsNotDeliveredAndClosedSessionTakesNoMore()
+        {
+            _device.Kill();
+            _device.WaitForExit();
+            StartDevice("--silent-after", "1", "--silent-for", "1");
+            var events = new BlockingCollection<string>();
+            var client = OpenSession(events);
+            Until(events, "Connected True");
+            client.ExchangeMessages(1, new byte[] { 0x01 }, 2, 3, 250).Wait();
+            Until(events, "MessagesExchanged 1 01");
+
+            // both go out while the device is silent and are resent until it answers
+            client.ExchangeMessages(2, new byte[] { 0x02 }, 0.4f, 8, 250).Wait();
+            client.ExchangeMessages(3, new byte[] { 0x03 }, 0.4f, 8, 250).Wait();
+            client.AbortMessageExchanges(new ushort[] { 2 }).Wait();
+            StringAssert.DoesNotContain("MessagesExchanged 2", Until(events, "MessagesExchanged 3 03"));
+
+            client.CloseSession().Wait();
+            client.ExchangeMessages(4, new byte[] { 0x04 }, 2, 3, 250).Wait();
+            StringAssert.Contains("Session has been closed", Until(events, "CommandFailed"));
+            client.Close();
         }
     }
 }
