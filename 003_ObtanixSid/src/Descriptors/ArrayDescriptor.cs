@@ -78,34 +78,6 @@ namespace Obtanix.Sid.Descriptors
       get { return _deviceDataType; }
     }
 
-    /// <summary>
-    /// Writes a value to ServLink
-    /// </summary>
-    /// <param name="value">Value to write</param>
-    /// <param name="dataStream">Stream to write to</param>
-    public override void WriteValueToStream(TextValue value, DataStream dataStream)
-    {
-      DeviceDataType.WriteValueToStream(value, dataStream);
-    }
-
-    /// <summary>
-    /// Reads a value from ServLink
-    /// </summary>
-    /// <param name="dataStream">Stream</param>
-    /// <returns>Value read</returns>
-    public override TextValue ReadValueFromStream(DataStream dataStream)
-    {
-      return DeviceDataType.ReadValueFromStream(dataStream);
-    }
-
-    /// <summary>
-    /// Not supported for arrays
-    /// </summary>
-    /// <param name="dataStream">Stream that data is written to</param>
-    public override void WriteServlinkTypeIdToStream(DataStream dataStream)
-    {
-      throw new NotSupportedException();
-    }
     #endregion
 
     #region Object Overrides

@@ -48,20 +48,29 @@ namespace Obtanix.Sid.Descriptors
     /// </summary>
     /// <param name="value">Value to write</param>
     /// <param name="dataStream">Stream to write to</param>
-    public abstract void WriteValueToStream(TextValue value, DataStream dataStream);
+    public void WriteValueToStream(TextValue value, DataStream dataStream)
+    {
+      DeviceDataType.WriteValueToStream(value, dataStream);
+    }
 
     /// <summary>
     /// Reads a value from ServLink
     /// </summary>
     /// <param name="dataStream">Stream</param>
     /// <returns>Value read</returns>
-    public abstract TextValue ReadValueFromStream(DataStream dataStream);
+    public TextValue ReadValueFromStream(DataStream dataStream)
+    {
+      return DeviceDataType.ReadValueFromStream(dataStream);
+    }
 
     /// <summary>
-    /// Used to serialize the size of the array to an output stream
+    /// Not supported for arrays
     /// </summary>
     /// <param name="dataStream">Stream that data is written to</param>
-    public abstract void WriteServlinkTypeIdToStream(DataStream dataStream);
+    public void WriteServlinkTypeIdToStream(DataStream dataStream)
+    {
+      throw new NotSupportedException();
+    }
 
     #endregion
 

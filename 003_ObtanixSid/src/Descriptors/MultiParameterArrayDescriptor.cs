@@ -88,20 +88,5 @@ namespace Obtanix.Sid.Descriptors
             return new RangeLimitDescriptor(arrayRangeLimit.Inclusive, InverseEvaluateExpression(arrayRangeLimit.ConstantValue, CultureInfo.InvariantCulture, DeviceDataType));
         }
 
-        public override void WriteValueToStream(TextValue value, DataStream dataStream)
-        {
-            DeviceDataType.WriteValueToStream(value, dataStream);
-        }
-
-        public override TextValue ReadValueFromStream(DataStream dataStream)
-        {
-            return DeviceDataType.ReadValueFromStream(dataStream);
-        }
-
-        public override void WriteServlinkTypeIdToStream(DataStream dataStream)
-        {
-            throw new NotSupportedException();
-        }
-
     }
 }
