@@ -75,7 +75,7 @@ namespace Obtanix.Tests.Servlink
 
         SharedSerialClient OpenSession(BlockingCollection<string> events)
         {
-            var client = new SharedSerialClient(Process.GetCurrentProcess(), 3000, _clientThread.Context);
+            var client = PipeClients.Connect(() => new SharedSerialClient(Process.GetCurrentProcess(), 3000, _clientThread.Context));
             client.Connected += (isOwner, maxExchangeCount, maxInByteCount, maxOutByteCount) => events.Add($"Connected {isOwner} {maxExchangeCount} {maxInByteCount} {maxOutByteCount}");
             client.BaudRateChanged += baudRate => events.Add($"BaudRateChanged {baudRate}");
             client.MessagesExchanged += (exchangeId, reply, whenCompleted) => events.Add($"MessagesExchanged {exchangeId} {BitConverter.ToString(reply)}");

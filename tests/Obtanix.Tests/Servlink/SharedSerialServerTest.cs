@@ -68,6 +68,27 @@ namespace Obtanix.Tests.Servlink
         }
     }
 
+    internal static class PipeClients
+    {
+        /// <summary>
+        /// Makes a client again when its Initialize finds no answer within ten seconds: seen rarely
+        /// on Linux, where a listener of a server that an earlier test disposed can still take the
+        /// connection.
+        /// </summary>
+        public static T Connect<T>(Func<T> create)
+        {
+            for (var attempt = 0; attempt < 2; ++attempt)
+            {
+                var creating = Task.Run(create);
+                if (creating.Wait(10000))
+                {
+                    return creating.Result;
+                }
+            }
+            return create();
+        }
+    }
+
     internal sealed class CountingTelemetry : ITelemetry
     {
         public int SharedConnectionCount;
@@ -113,7 +134,7 @@ namespace Obtanix.Tests.Servlink
 
         SharedSerialClient Client(Process host)
         {
-            var client = new SharedSerialClient(host, 3000, _clientThread.Context);
+            var client = PipeClients.Connect(() => new SharedSerialClient(host, 3000, _clientThread.Context));
             client.CommandFailed += _failures.Add;
             return client;
         }
@@ -137,7 +158,7 @@ namespace Obtanix.Tests.Servlink
         [Test]
         public void InitializeAcceptsVersionOneAndRefusesAnother()
         {
-            var client = NamedPipeClient.Create(Process.GetCurrentProcess(), 3000, _clientThread.Context);
+            var client = PipeClients.Connect(() => NamedPipeClient.Create(Process.GetCurrentProcess(), 3000, _clientThread.Context));
             Assert.IsNotNull(client);
             client.Dispose();
 
