@@ -87,6 +87,20 @@ namespace Obtanix.Tests.Servlink
             return client;
         }
 
+        /// <summary>
+        /// Restarts the device so that it answers one message, then stays silent for the seconds
+        /// given, and opens a session on it.
+        /// </summary>
+        SharedSerialClient OpenSessionOnSilentDevice(BlockingCollection<string> events, string silentSeconds)
+        {
+            _device.Kill();
+            _device.WaitForExit();
+            StartDevice("--silent-after", "1", "--silent-for", silentSeconds);
+            var client = OpenSession(events);
+            Until(events, "Connected True");
+            return client;
+        }
+
         static string Next(BlockingCollection<string> events)
         {
             return events.TryTake(out var next, 10000) ? next : "nothing";
@@ -145,12 +159,8 @@ namespace Obtanix.Tests.Servlink
         [Test]
         public void SessionReconnectsOnRequestAndAfterTheLinkFails()
         {
-            _device.Kill();
-            _device.WaitForExit();
-            StartDevice("--silent-after", "1", "--silent-for", "2");
             var events = new BlockingCollection<string>();
-            var client = OpenSession(events);
-            Until(events, "Connected True");
+            var client = OpenSessionOnSilentDevice(events, "2");
 
             client.ReconnectSession().Wait();
             Until(events, "Reconnecting");
@@ -170,12 +180,8 @@ namespace Obtanix.Tests.Servlink
         [Test]
         public void AbortedExchangeIsNotDeliveredAndClosedSessionTakesNoMore()
         {
-            _device.Kill();
-            _device.WaitForExit();
-            StartDevice("--silent-after", "1", "--silent-for", "1");
             var events = new BlockingCollection<string>();
-            var client = OpenSession(events);
-            Until(events, "Connected True");
+            var client = OpenSessionOnSilentDevice(events, "1");
             client.ExchangeMessages(1, new byte[] { 0x01 }, 2, 3, 250).Wait();
             Until(events, "MessagesExchanged 1 01");
 
