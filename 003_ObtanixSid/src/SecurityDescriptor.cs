@@ -190,7 +190,7 @@ namespace Obtanix.Sid
 
                 if (subNode.Name.Equals("CommandSecurityLevels"))
                 {
-                    CommandSecurityLevelDescriptors = CommandSecurityLevelDescriptor.ParseCommandSecurityLevels(subNode);
+                    CommandSecurityLevelDescriptors.AddRange(CommandSecurityLevelDescriptor.ParseCommandSecurityLevels(subNode));
                     continue;
                 }
                 

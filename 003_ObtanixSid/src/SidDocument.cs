@@ -667,7 +667,7 @@ namespace Obtanix.Sid
                         break;
 
                     case "CommandSecurityLevels":
-                        _commandSecurityLevelDescriptors = CommandSecurityLevelDescriptor.ParseCommandSecurityLevels( childNode );
+                        _commandSecurityLevelDescriptors.AddRange( CommandSecurityLevelDescriptor.ParseCommandSecurityLevels( childNode ) );
                         break;
 
                     case "SettingsPolicies":

@@ -9,7 +9,7 @@ namespace Obtanix.Sid.Descriptors
 {
   [Serializable]
   [JsonObject(MemberSerialization.OptIn)]
-  public class FixedRealDescriptor : ISerializable, INumericDescriptor, IFormatDescriptor
+  public class FixedRealDescriptor : ISerializable, INumericDescriptor, IFormatDescriptor, IBasicDataTypeDescriptor
   {
     private const byte FixedRealServlinkTypeId = 48;
     [JsonProperty(PropertyName = "WholeSize")]

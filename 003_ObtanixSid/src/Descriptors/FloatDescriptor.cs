@@ -13,7 +13,7 @@ namespace Obtanix.Sid.Descriptors
 {
   [Serializable]
   [JsonObject(MemberSerialization.OptIn, ItemTypeNameHandling = TypeNameHandling.All)]
-  public class FloatDescriptor : ISerializable, INumericDescriptor, IFormatDescriptor
+  public class FloatDescriptor : ISerializable, INumericDescriptor, IFormatDescriptor, IBasicDataTypeDescriptor
   {
     private const byte FloatServlinkTypeId = 32;
     [JsonProperty(PropertyName = "Precision")]

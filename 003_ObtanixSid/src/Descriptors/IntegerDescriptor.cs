@@ -12,7 +12,7 @@ namespace Obtanix.Sid.Descriptors
     /// </summary>
     [Serializable]
     [JsonObject(MemberSerialization.OptIn)]
-    public class IntegerDescriptor : ISerializable, INumericDescriptor
+    public class IntegerDescriptor : ISerializable, INumericDescriptor, IBasicDataTypeDescriptor
     {
         /// <summary>
         /// Created a new descriptor to allow for the parsin of IntegerDescriptors.

@@ -249,6 +249,31 @@ namespace Obtanix.Sid
             Assert.AreEqual( 2u, Parameter( sid, "Also Kept" ).CommunicationProperties.ServlinkHandle );
         }
 
+        [ Test ]
+        public void ArrayWithoutExpressionConvertsEachElement()
+        {
+            SidDocument sid = FromText( MinimalSid.Replace( "<DataItem Name=\"Kept\"",
+                "<DataItem Name=\"Stroke Points\" Handle=\"60\" Access=\"ReadWrite\"><Array Size=\"4\"><Integer Size=\"16\" IsSigned=\"false\" /></Array></DataItem>" +
+                "<DataItem Name=\"Kept\"" ) );
+            var points = ( ArrayDescriptor )( ( ParameterDescriptor )sid.ArrayDescriptors[ new ParameterName( "Stroke Points" ) ] ).DataTypeDescriptor;
+            Assert.AreEqual( "25", points.UserToDevice( new TextValue( "25" ) ).ToString() );
+            CollectionAssert.AreEqual( new ushort[] { 10, 20, 30, 40000 }, points.ConvertToPrimitive( TextValue.FromSpaceDelimited( "10 20 30 40000" ) ) );
+        }
+
+        [ Test ]
+        public void CommandSecurityLevelsAreGatheredFromEveryPlaceInAnyOrder()
+        {
+            SidDocument sid = FromText( MinimalSid.Replace( "<DataItem Name=\"Kept\"",
+                "<Commands><Command Name=\"CloseValve\" Level=\"1\" /></Commands>" +
+                "<CommandSecurityLevels><Command Name=\"OpenValve\" Level=\"1\" /></CommandSecurityLevels>" +
+                "<SecurityProtocols><Authorization><Levels><Level Name=\"Operator\" Number=\"1\" /><Level Name=\"Technician\" Number=\"3\" /></Levels></Authorization>" +
+                "<Servlink><CommandSecurityLevels><Command Name=\"CalibrateStroke\" Level=\"3\" /></CommandSecurityLevels><Password /></Servlink></SecurityProtocols>" +
+                "<DataItem Name=\"Kept\"" ) );
+            var expected = new[] { "CloseValve 1", "OpenValve 1", "CalibrateStroke 3" };
+            CollectionAssert.AreEqual( expected, sid.CommandSecurityLevelDescriptors.Select( c => c.Name + " " + c.Level ) );
+            CollectionAssert.AreEqual( expected, sid.SecurityDescriptor.CommandSecurityLevelDescriptors.Select( c => c.Name + " " + c.Level ) );
+        }
+
         [ TestCase( "<?xml version=\"1.0\"?>\n", "Sid24.xsd", "Unsupported schema version(24)" ) ]
         [ TestCase( "", "Sid22.xsd", "Missing declaration element" ) ]
         public void RejectsAnUnreadableRoot( string declaration, string schema, string reason )
