@@ -73,7 +73,7 @@ namespace Obtanix.Utility
                 }
 
                 Type entryType = entry.ObjectType;
-                return ( ( entry.Value == null ) || ( entryType == type ) || ( entryType.GetInterfaces().Contains( type ) ) || entryType.IsSubclassOf( type ) );
+                return ( ( entry.Value == null && ( !type.IsValueType || Nullable.GetUnderlyingType( type ) != null ) ) || ( entryType == type ) || ( entryType.GetInterfaces().Contains( type ) ) || entryType.IsSubclassOf( type ) );
             }
 
             return false;

@@ -104,7 +104,10 @@ namespace Obtanix.Utility
                 return;
             }
  
-            Monitor.Wait( _positionLock );
+            if ( !_closed )
+            {
+                Monitor.Wait( _positionLock );
+            }
 
             if ( _closed )
             {

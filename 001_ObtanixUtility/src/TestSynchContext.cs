@@ -8,8 +8,14 @@ namespace Obtanix.Utility
         {
             SynchronizationContext old = Current;
             SetSynchronizationContext( this );
-            callback( state );
-            SetSynchronizationContext( old );
+            try
+            {
+                callback( state );
+            }
+            finally
+            {
+                SetSynchronizationContext( old );
+            }
         }
     }
 }

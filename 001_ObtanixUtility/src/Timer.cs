@@ -36,7 +36,7 @@ namespace Obtanix.Utility
 
         public bool IsDisposed { get { return ( _timer == null ); } }
 
-        public bool Enabled { get { return !_timerStopped; } }
+        public bool Enabled { get { return !_timerStopped && _timer.Enabled; } }
 
         public ISynchronizeInvoke SynchronizingObject
         {

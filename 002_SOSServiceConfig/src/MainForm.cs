@@ -135,6 +135,12 @@ namespace SOSServiceConfig
             components.Dispose();
          }
 
+         if (disposing)
+         {
+            _timer.Dispose();
+            _serviceController.Dispose();
+         }
+
          base.Dispose(disposing);
       }
 

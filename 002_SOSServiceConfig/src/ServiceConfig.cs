@@ -109,8 +109,10 @@ namespace SOSServiceConfig
          {
             // If the AppId key is absent or can't be opened for writing, the resulting exception
             // is traced and nothing changes.
-            var appidKey = Registry.ClassesRoot.OpenSubKey(APPID_KEY_NAME, true);
-            appidKey.SetValue(LOCAL_SERVICE, SOS_SERVICE_NAME);
+            using (var appidKey = Registry.ClassesRoot.OpenSubKey(APPID_KEY_NAME, true))
+            {
+               appidKey.SetValue(LOCAL_SERVICE, SOS_SERVICE_NAME);
+            }
          }
          catch (Exception ex)
          {
@@ -125,10 +127,12 @@ namespace SOSServiceConfig
       {
          try
          {
-            var appidKey = Registry.ClassesRoot.OpenSubKey(APPID_KEY_NAME, true);
-            // DeleteValue throws when the value is absent, so unregistering twice only traces an
-            // error and leaves the key unchanged.
-            appidKey.DeleteValue(LOCAL_SERVICE);
+            using (var appidKey = Registry.ClassesRoot.OpenSubKey(APPID_KEY_NAME, true))
+            {
+               // DeleteValue throws when the value is absent, so unregistering twice only traces an
+               // error and leaves the key unchanged.
+               appidKey.DeleteValue(LOCAL_SERVICE);
+            }
          }
          catch (Exception ex)
          {
@@ -166,8 +170,10 @@ namespace SOSServiceConfig
             // Writes the Start DWORD in the registry rather than going through the service
             // manager. ServiceStartMode values match the registry's codes, so Automatic is written
             // as 2 and Manual as 3.
-            var serviceKey = Registry.LocalMachine.OpenSubKey(SERVICE_KEY_NAME, true);
-            serviceKey.SetValue(START, (int)startMode);
+            using (var serviceKey = Registry.LocalMachine.OpenSubKey(SERVICE_KEY_NAME, true))
+            {
+               serviceKey.SetValue(START, (int)startMode);
+            }
          }
          catch (Exception ex)
          {

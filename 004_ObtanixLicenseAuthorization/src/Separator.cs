@@ -165,6 +165,7 @@ namespace Obtanix.LicenseAuthorization
             int controlWidth = (int)Math.Min(Math.Ceiling(titleSize.Width), Math.Ceiling((double)Width));
             RectangleF rect = new RectangleF(0, 0, controlWidth, titleSize.Height);
             graphics.DrawString(Text, Font, brush, rect, format);
+            format.Dispose();
             // Returns the full measured size, not the clipped one, so the caller starts the line
             // after the whole caption width.
             return titleSize;

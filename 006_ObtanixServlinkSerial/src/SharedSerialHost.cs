@@ -23,6 +23,7 @@ namespace Obtanix.Servlink.Serial
 
         public void Dispose()
         {
+            _firstUseTimer.Dispose();
             if (_sharedSerialApi != null)
             {
                 _sharedSerialApi.ClientConnectionsChanged -= ApiClientConnectionsChanged;

@@ -95,6 +95,13 @@ namespace Obtanix.Utility
             }
             Assert.IsFalse( waiting.IsAlive );
             Assert.IsInstanceOf< IOException >( failure );
+
+            // a read that begins after Close, with nothing left to read, fails at once
+            failure = null;
+            var late = new Thread( () => { try { stream.ReadByte(); } catch ( Exception ex ) { failure = ex; } } ) { IsBackground = true };
+            late.Start();
+            Assert.IsTrue( late.Join( 5000 ), "read after Close waits forever" );
+            Assert.IsInstanceOf< IOException >( failure );
         }
     }
 }
