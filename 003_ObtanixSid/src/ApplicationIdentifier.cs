@@ -58,7 +58,7 @@ namespace Obtanix.Sid
 
         public override int GetHashCode()
         {
-            return _appIdString.GetHashCode();
+            return StringComparer.InvariantCultureIgnoreCase.GetHashCode(_appIdString);
         }
 
         public string AsFilenameWithoutExtension

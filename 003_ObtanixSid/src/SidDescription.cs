@@ -53,7 +53,7 @@ namespace Obtanix.Sid
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return (_sidSpecification?.GetHashCode() ?? 0) ^ (_appDescription?.GetHashCode() ?? 0);
         }
     }
 }

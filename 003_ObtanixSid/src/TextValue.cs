@@ -467,7 +467,13 @@ namespace Obtanix.Sid
     /// <returns>GetHashCode</returns>
     public override int GetHashCode()
     {
-      return base.GetHashCode();
+      int hash = 0;
+      foreach (string value in _value)
+      {
+        hash = hash * 31 + (value == null ? 0 : value.GetHashCode());
+      }
+
+      return hash;
     }
 
     /// <summary>

@@ -18,7 +18,7 @@ namespace Obtanix.Sid
     /// <returns>Whether this converter can be used to convert this class to the specified type</returns>
     public override bool CanConvertTo(ITypeDescriptorContext? context, Type? destinationType)
     {
-      return destinationType == typeof(TextValue) || base.CanConvertTo(context, destinationType);
+      return destinationType == typeof(string) || base.CanConvertTo(context, destinationType);
     }
 
     /// <summary>
@@ -62,7 +62,7 @@ namespace Obtanix.Sid
     public override object? ConvertFrom(ITypeDescriptorContext? context, CultureInfo? culture, object? value)
     {
       string? valueAsString = value as string;
-      if (value == null)
+      if (valueAsString == null)
       {
         return base.ConvertFrom(context, culture, value);
       }

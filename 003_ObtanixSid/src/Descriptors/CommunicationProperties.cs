@@ -231,7 +231,7 @@ namespace Obtanix.Sid.Descriptors
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return this._servlinkHandle.GetHashCode() ^ this._canOpenMultiplexor.GetHashCode() ^ this._xcpAddress.GetHashCode();
 		}
 	}
 }

@@ -296,7 +296,7 @@ namespace Obtanix.Sid.Descriptors
 
 		public override int GetHashCode()
 		{
-			return this._elements.GetHashCode() ^ (_elseText == null ? 0 : _elseText.GetHashCode());
+			return this._elements.Aggregate(0, (hash, element) => hash * 31 + element.GetHashCode()) ^ (_elseText == null ? 0 : _elseText.GetHashCode());
 		}
 
 		#region Properties

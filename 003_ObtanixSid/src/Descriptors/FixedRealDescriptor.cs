@@ -80,7 +80,7 @@ namespace Obtanix.Sid.Descriptors
 
     public override int GetHashCode()
     {
-      return base.GetHashCode();
+      return _wholeSize * 31 + _fractionSize;
     }
 
     // NOTE: "wholeSize" always includes 1 bit for sign

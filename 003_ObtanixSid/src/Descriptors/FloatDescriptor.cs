@@ -81,7 +81,7 @@ namespace Obtanix.Sid.Descriptors
 
     public override int GetHashCode()
     {
-      return base.GetHashCode();
+      return _precision.GetHashCode();
     }
 
     public int ByteCount

@@ -110,7 +110,7 @@ namespace Obtanix.Sid.Descriptors
 
       public override int GetHashCode()
       {
-         return base.GetHashCode();
+         return (_communicationProperties == null ? 0 : _communicationProperties.GetHashCode()) ^ _nonVolatileGroupId.GetHashCode();
       }
 
       public CommunicationProperties CommunicationProperties

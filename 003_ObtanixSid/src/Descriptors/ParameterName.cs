@@ -219,7 +219,7 @@ namespace Obtanix.Sid.Descriptors
     {
         public override bool CanConvertTo(ITypeDescriptorContext context, Type destinationType)
         {
-            return destinationType == typeof (ParameterName) || base.CanConvertTo(context, destinationType);
+            return destinationType == typeof (string) || base.CanConvertTo(context, destinationType);
         }
 
         public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value,
@@ -244,7 +244,7 @@ namespace Obtanix.Sid.Descriptors
         public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
         {
             var val = value as string;
-            if (value == null)
+            if (val == null)
             {
                 return base.ConvertFrom(context, culture, value);
             }

@@ -33,9 +33,9 @@ namespace Obtanix.Sid.Descriptors
       /// <returns>True if this converter can convert from the provided type to the destinationType, false otherwise.</returns>
       public override bool CanConvertTo(ITypeDescriptorContext context, Type destinationType)
       {
-         // Claims conversion to RangeLimitDescriptor itself; every other target type is decided by
+         // Claims conversion to string, which ConvertTo handles; every other target type is decided by
          // ExpandableObjectConverter.
-         if (destinationType == typeof (RangeLimitDescriptor))
+         if (destinationType == typeof (string))
          {
             return true;
          }
@@ -53,14 +53,14 @@ namespace Obtanix.Sid.Descriptors
       public override object ConvertTo(ITypeDescriptorContext context, CultureInfo culture, object value, Type destinationType)
       {
          // Matches the exact runtime type, so a derived class is handed to the base converter. A
-         // limit with no constant shows the parameter's escaped name; one with a constant shows
-         // the constant's text, even if a parameter name is also set.
+         // limit with no constant shows the parameter's escaped name, or empty text if it has none;
+         // one with a constant shows the constant's text, even if a parameter name is also set.
          if (destinationType == typeof (string) && value != null && value.GetType() == typeof (RangeLimitDescriptor))
          {
             RangeLimitDescriptor rangeLimit = (RangeLimitDescriptor) value;
             if (rangeLimit.ConstantValue == null)
             {
-               return rangeLimit.ParameterName.EscapedName;
+               return rangeLimit.ParameterName == null ? string.Empty : rangeLimit.ParameterName.EscapedName;
             }
             else
             {
@@ -371,7 +371,8 @@ namespace Obtanix.Sid.Descriptors
       /// <returns>An integer to represent this type when used in a hashing algorithm.</returns>
       public override int GetHashCode()
       {
-         return base.GetHashCode();
+         return _inclusive.GetHashCode() ^ (_value == null ? 0 : _value.GetHashCode()) ^
+                (_parameterName == null ? 0 : _parameterName.GetHashCode());
       }
    }
 }

@@ -332,7 +332,7 @@ namespace Obtanix.Sid.Descriptors
       /// <returns>A hashcode of this object.</returns>
       public override int GetHashCode()
       {
-         return _encoding.GetHashCode() ^ _maxSize;
+         return _encoding.CodePage ^ _maxSize;
       }
 
       /// <summary>

@@ -229,7 +229,7 @@ namespace Obtanix.Sid.Descriptors
             return Equals(Name, other.Name) && _fields.SequenceEqual(other._fields);
         }
         public override bool Equals(object obj) { return Equals(obj as StructureDescriptor); }
-        public override int GetHashCode() { return base.GetHashCode(); }
+        public override int GetHashCode() { return _fields.Aggregate(Name?.GetHashCode() ?? 0, (hash, field) => hash * 31 + field.GetHashCode()); }
 
         public TextValue ExtractFieldValue(TextValue value, int fieldIndex)
         {

@@ -337,7 +337,7 @@ namespace Obtanix.Sid.Descriptors
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return Name?.GetHashCode() ?? 0;
         }
 
         public ParameterDescriptor[] FieldParameterDescriptors => _fieldParameterDescriptors;

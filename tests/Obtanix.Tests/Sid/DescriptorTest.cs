@@ -256,5 +256,25 @@ namespace Obtanix.Sid
             }
             Assert.IsTrue( builders.All( build => build( 0xFF ) == null ) );
         }
+
+        [ Test ]
+        public void EqualDescriptorsAndValuesAreFoundInHashSets()
+        {
+            var settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
+            StructureParameterDescriptor limits = _sid.StructureParameterDescriptors[ new ParameterName( "Alarm Limits" ) ];
+            var copy = JsonConvert.DeserializeObject< StructureParameterDescriptor >( JsonConvert.SerializeObject( limits, settings ), settings );
+            var pairs = new Func< object >[] { () => new EnumerationDescriptor( "Mode", new[] { new EnumerationDescriptor.EnumerationElement( "Auto", 0 ) }, "Other" ),
+                                               () => new FloatDescriptor( FloatDescriptor.PrecisionEnum.Single ),
+                                               () => new SidDescription( "5418-0001 rev B", "Example pump controller" ),
+                                               () => TextValue.FromSpaceDelimited( "-10 80" ) }
+                .Select( make => new[] { make(), make() } )
+                .Concat( new[] { new object[] { limits, copy }, new object[] { limits.DataType, copy.DataType },
+                                 new object[] { new ApplicationIdentifier( "Pump Controller 5418/A", ".sid" ), new ApplicationIdentifier( "PUMP CONTROLLER 5418/A", ".sid" ) } } );
+            foreach( object[] pair in pairs )
+            {
+                Assert.AreEqual( pair[ 0 ], pair[ 1 ] );
+                Assert.IsTrue( new HashSet< object > { pair[ 0 ] }.Contains( pair[ 1 ] ), pair[ 0 ].GetType().Name );
+            }
+        }
     }
 }
