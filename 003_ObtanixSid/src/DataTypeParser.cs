@@ -68,7 +68,7 @@ namespace Obtanix.Sid
                     case "BitVector":
                         return ParseBitVector(dataTypeNode);
                     case "Array":
-                        return ParseArray(dataTypeNode, expression);
+                        return ParseArray(dataTypeNode, expression, nullTerminateMaxLengthStrings);
                     case "MultiParamArray":
                         return ParseMultiParamArray(dataTypeNode, expression);
                     case "BitFields":
@@ -313,11 +313,12 @@ namespace Obtanix.Sid
         /// </summary>
         /// <param name="dataTypeNode">Node to convert.</param>
         /// <param name="expressionDescriptor">Descriptor for array lengths, if any</param>
+        /// <param name="nullTerminateMaxLengthStrings">if true, max-length element strings will be null-terminated</param>
         /// <returns>
         /// <para>An Array data type descriptor if conversion was successful.</para>
         /// <para>Otherwise null.</para>
         /// </returns>
-        private IDataTypeDescriptor ParseArray(XmlNode dataTypeNode, ExpressionDescriptor expressionDescriptor)
+        private IDataTypeDescriptor ParseArray(XmlNode dataTypeNode, ExpressionDescriptor expressionDescriptor, bool nullTerminateMaxLengthStrings)
         {
             int size = 0;
             foreach (XmlNode attributeNode in dataTypeNode.Attributes)
@@ -331,7 +332,7 @@ namespace Obtanix.Sid
                     Trace.WriteLine("Unexpected attribute in Array definition.", "SID Parser");
                 }
             }
-            return new ArrayDescriptor(new DataTypeParser(_schemaVersion, _enumerationDescriptors).ParseDataType(dataTypeNode.FirstChild), size, expressionDescriptor);
+            return new ArrayDescriptor(new DataTypeParser(_schemaVersion, _enumerationDescriptors).ParseDataType(dataTypeNode.FirstChild, nullTerminateMaxLengthStrings), size, expressionDescriptor);
         }
 
         /// <summary>

@@ -51,6 +51,13 @@ namespace Obtanix.Sid
         /// <returns>string representation</returns>
         public static string GetEncodingString(Encoding encoding)
         {
+            // An encoding from the map itself gets its own name, byte order mark included; any
+            // other encoding gets the first name with its code page.
+            foreach (System.Collections.DictionaryEntry entry in _encodingMap)
+            {
+                if (entry.Value.Equals(encoding))
+                    return (string)entry.Key;
+            }
             foreach (System.Collections.DictionaryEntry entry in _encodingMap)
             {
                 if (((Encoding)entry.Value).CodePage == encoding.CodePage)

@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Xml;
 using Newtonsoft.Json;
 
@@ -238,7 +239,7 @@ namespace Obtanix.Sid
 				if (DelayOnText != otherDescriptor.DelayOnText ||
 					DelayOffText != otherDescriptor.DelayOffText ||
 					DelayUnits != otherDescriptor.DelayUnits ||
-					!Equals(InputEnumerations, otherDescriptor.InputEnumerations))
+					!InputEnumerations.SequenceEqual(otherDescriptor.InputEnumerations))
 				{
 					differences.Add(ParameterDifferenceType.DataType);
 				}

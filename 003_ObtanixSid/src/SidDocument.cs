@@ -453,6 +453,7 @@ namespace Obtanix.Sid
             catch( Exception e )
             {
                 Trace.WriteLine("Error initializing SID document. " + e.Message);
+                throw;
             }
         }
 

@@ -24,6 +24,9 @@ namespace Obtanix.Sid.Descriptors
     [JsonProperty(PropertyName = "IsMonotonicRestricted")]
     private bool _isMonotonicRestricted;
 
+    // The floating-point data type of an array with an expression, made once so its settings stay
+    private FloatDescriptor? _expressionDataType;
+
     #endregion
 
     #region IArrayDescriptor Members
@@ -155,7 +158,7 @@ namespace Obtanix.Sid.Descriptors
         }
         else
         {
-          dataType = new FloatDescriptor(FloatDescriptor.PrecisionEnum.Single);
+          dataType = _expressionDataType ??= new FloatDescriptor(FloatDescriptor.PrecisionEnum.Single);
         }
 
         return dataType;

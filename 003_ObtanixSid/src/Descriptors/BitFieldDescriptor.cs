@@ -158,7 +158,7 @@ namespace Obtanix.Sid.Descriptors
             }
             else
             {
-                Trace.WriteLine(string.Format("Cannot find Enumeration ({0}) in SID file.", enumeration), "SID Parser");
+                throw new XmlException(string.Format("Cannot find Enumeration ({0}) in SID file.", enumeration));
             }
         }
 

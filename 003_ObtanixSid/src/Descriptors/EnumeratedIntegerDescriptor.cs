@@ -14,6 +14,7 @@ namespace Obtanix.Sid.Descriptors
 		[JsonProperty(PropertyName = "Enumeration")] 
 		private EnumerationDescriptor _enumeration;
 
+		[JsonProperty(PropertyName = "IsBoolean")]
 		private bool _isBoolean;
 
 		#endregion
@@ -40,11 +41,13 @@ namespace Obtanix.Sid.Descriptors
 		protected EnumeratedIntegerDescriptor(SerializationInfo info, StreamingContext context) : base(info, context)
 		{
 			this._enumeration = (EnumerationDescriptor)info.GetValue("_enumeration", typeof(EnumerationDescriptor));
+			info.TryGet("_isBoolean", ref this._isBoolean);
 		}
 		public override void GetObjectData(SerializationInfo info, StreamingContext context)
 		{
 			base.GetObjectData(info, context);
 			info.AddValue("_enumeration", this._enumeration);
+			info.AddValue("_isBoolean", this._isBoolean);
 		}
 		#endregion
 

@@ -208,7 +208,7 @@ namespace Obtanix.Sid.Descriptors
             IArrayDescriptor arrayDescriptor = GetIndexArray(otherLookupTable._indexArrayDescriptors[i].Name.DisplayName);
             if (arrayDescriptor == null)
                return false;
-            if (!arrayDescriptor.Equals(otherLookupTable._indexArrayDescriptors[i]))
+            if (!arrayDescriptor.Equals(otherLookupTable._indexArrayDescriptors[i].DataTypeDescriptor))
                return false;
          }
          return true;         

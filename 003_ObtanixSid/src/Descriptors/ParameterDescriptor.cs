@@ -131,6 +131,7 @@ namespace Obtanix.Sid.Descriptors
             _communicationProperties = other.CommunicationProperties;
             _address = other.Address;
             _access = other._access;
+            IsHidden = other.IsHidden;
             _dataTypeDescriptor = other._dataTypeDescriptor;
             _readSecurityLevel = other._readSecurityLevel;
             _writeSecurityLevel = other._writeSecurityLevel;

@@ -52,10 +52,10 @@ namespace Obtanix.Sid.Descriptors
         {
             var other = otherDescriptor as StructureFieldParameterDescriptor;
 
-            if (Equals(Name, other.Name))
+            if (Equals(Name, otherDescriptor.Name))
             {
-                if (Index != other.Index)
-                    sidDifferencesCallback.ParameterChanged(this, other, new List<ParameterDifferenceType> { ParameterDifferenceType.DataType });
+                if (other == null || Index != other.Index)
+                    sidDifferencesCallback.ParameterChanged(this, otherDescriptor, new List<ParameterDifferenceType> { ParameterDifferenceType.DataType });
 
                 base.Compare(otherDescriptor, sidDifferencesCallback);
             }

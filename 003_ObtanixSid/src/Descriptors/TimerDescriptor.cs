@@ -110,8 +110,8 @@ namespace Obtanix.Sid.Descriptors
 
         public bool IsRangeConstrained(RangeLimitDescriptor minimum, RangeLimitDescriptor maximum)
         {
-            return  !DefaultMinimumRangeLimit().Equals(minimum) ||
-                    !DefaultMaximumRangeLimit().Equals(maximum);
+            return  !Equals(DefaultMinimumRangeLimit(), minimum) ||
+                    !Equals(DefaultMaximumRangeLimit(), maximum);
         }
 
         public void WriteValueToStream(TextValue value, DataStream dataStream)

@@ -4,10 +4,14 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Text;
 using System.Xml;
+using Newtonsoft.Json;
 using NUnit.Framework;
 using Obtanix.Sid.Descriptors;
+using Obtanix.Utility;
 
 namespace Obtanix.Sid
 {
@@ -281,6 +285,108 @@ namespace Obtanix.Sid
             SidDocument sid = FromText( MinimalSid.Replace( "<?xml version=\"1.0\"?>\n", declaration ).Replace( "Sid22.xsd", schema ) );
             var error = Assert.Throws< FormatException >( () => _ = sid.Identifier );
             StringAssert.Contains( reason, error.InnerException.Message );
+        }
+
+        [ Test ]
+        public void ArraysKeepTheNullTerminationSettingAndTheirMaximumPercentageChange()
+        {
+            SidDocument sid = FromText( MinimalSid.Replace( "Specification=\"1\"", "Specification=\"1\" NullTerminateMaxLengthStrings=\"false\"" ).Replace( "<DataItem Name=\"Kept\"",
+                "<DataItem Name=\"Tags\" Handle=\"61\"><Array Size=\"2\"><String MaximumSize=\"4\" /></Array></DataItem><DataItem Name=\"Kept\"" ) );
+            Assert.AreEqual( 8, ( ( ParameterDescriptor )sid.ArrayDescriptors[ new ParameterName( "Tags" ) ] ).DataTypeDescriptor.ByteCount );
+
+            var zones = ( ArrayDescriptor )( ( ParameterDescriptor )Load().ArrayDescriptors[ new ParameterName( "Zone Temperatures" ) ] ).DataTypeDescriptor;
+            zones.MaximumPercentageChange = 25;
+            Assert.AreEqual( 25u, zones.MaximumPercentageChange );
+        }
+
+        [ Test ]
+        public void EnumeratedBooleanKeepsItsTypeIdThroughSerialization()
+        {
+            SidDocument sid = FromText( MinimalSid.Replace( "<DataItem Name=\"Kept\"",
+                "<Enumeration Name=\"OnOff\"><Element Name=\"Off\" Value=\"0\" /><Element Name=\"On\" Value=\"1\" /></Enumeration>" +
+                "<DataItem Name=\"Pump On\" Handle=\"62\"><Boolean Size=\"8\" Enumeration=\"OnOff\" /></DataItem><DataItem Name=\"Kept\"" ) );
+            var flag = ( EnumeratedIntegerDescriptor )Parameter( sid, "Pump On" ).DataTypeDescriptor;
+            var info = new SerializationInfo( typeof( EnumeratedIntegerDescriptor ), new FormatterConverter() );
+            flag.GetObjectData( info, new StreamingContext() );
+            var copies = new[] { flag, JsonConvert.DeserializeObject< EnumeratedIntegerDescriptor >( JsonConvert.SerializeObject( flag ) ),
+                                 ( EnumeratedIntegerDescriptor )Activator.CreateInstance( typeof( EnumeratedIntegerDescriptor ), BindingFlags.NonPublic | BindingFlags.Instance,
+                                                                                          null, new object[] { info, new StreamingContext() }, null ) };
+            foreach( EnumeratedIntegerDescriptor copy in copies )
+            {
+                var id = new byte[ 1 ];
+                copy.WriteServlinkTypeIdToStream( new MemoryDataStream( id, true, false ) );
+                Assert.IsNotNull( BooleanDescriptor.BuildDescriptor( id[ 0 ] ) );
+            }
+        }
+
+        [ Test ]
+        public void SeparatelyParsedLookupTablesAndLogicManagersCompareEqual()
+        {
+            string text = MinimalSid.Replace( "<DataItem Name=\"Kept\"",
+                "<Enumeration Name=\"OnOff\"><Element Name=\"Off\" Value=\"0\" /><Element Name=\"On\" Value=\"1\" /></Enumeration>" +
+                "<LogicManager Name=\"Logic\" Handle=\"70\" InEnum1=\"OnOff\" InEnum2=\"OnOff\" InEnum3=\"OnOff\" DelayOnText=\"On\" DelayOffText=\"Off\" DelayUnits=\"s\" />" +
+                "<DataItem Name=\"Input\" Handle=\"40\" Access=\"ReadWrite\"><Integer Size=\"16\" IsSigned=\"false\" /></DataItem>" +
+                "<DataItem Name=\"Points\" Handle=\"41\" Access=\"ReadWrite\"><Array Size=\"3\"><Integer Size=\"16\" IsSigned=\"false\" /></Array></DataItem>" +
+                "<DataItem Name=\"Output\" Handle=\"42\" Access=\"ReadWrite\"><Array Size=\"3\"><Integer Size=\"16\" IsSigned=\"true\" /></Array></DataItem>" +
+                "<LookupTable OutputArray=\"Output\"><Index Name=\"Points\" Input=\"Input\" /></LookupTable><DataItem Name=\"Kept\"" );
+            SidDocument first = FromText( text ), second = FromText( text );
+            var callback = new RecordingCallback();
+            first.Compare( second, callback );
+            CollectionAssert.IsEmpty( callback.Events );
+            Assert.AreEqual( first.LookupTableDescriptors[ new ParameterName( "Output" ) ], second.LookupTableDescriptors[ new ParameterName( "Output" ) ] );
+        }
+
+        [ Test ]
+        public void ComparesAStructureFieldWithAPlainParameterOfTheSameName()
+        {
+            SidDocument edited = Load( root =>
+            {
+                root.RemoveChild( root.SelectSingleNode( "StructureItem" ) );
+                root.InnerXml += "<Namespace Name=\"Alarm Limits\"><DataItem Name=\"High\" Handle=\"10\" Access=\"ReadWrite\"><Integer Size=\"16\" IsSigned=\"true\" /></DataItem></Namespace>";
+            } );
+            var callback = new RecordingCallback();
+            Load().Compare( edited, callback );
+            CollectionAssert.Contains( callback.Events, "changed Alarm Limits.High: DataType" );
+        }
+
+        [ Test ]
+        public void HiddenParameterStaysHiddenAsASettingAndATimerOfAnotherSizeHasNoDefaultLimits()
+        {
+            SidDocument sid = FromText( MinimalSid.Replace( "<DataItem Name=\"Kept\"",
+                "<DataItem Name=\"Secret\" Handle=\"63\" Hidden=\"true\"><Integer Size=\"8\" IsSigned=\"false\" /></DataItem>" +
+                "<DataItem Name=\"Run Time\" Handle=\"64\"><Timer Size=\"24\" /></DataItem><DataItem Name=\"Kept\"" ) );
+            Assert.IsTrue( Parameter( sid, "Secret" ).ToSettingDescriptor.IsHidden );
+            ParameterDescriptor runTime = Parameter( sid, "Run Time" );
+            Assert.IsFalse( runTime.DataTypeDescriptor.IsRangeConstrained( runTime.Minimum, runTime.Maximum ) );
+        }
+
+        [ Test ]
+        public void EveryEncodingNameMapsBackToItself()
+        {
+            for( IEnumerator names = EncodingMap.Names; names.MoveNext(); )
+            {
+                Assert.AreEqual( names.Current, EncodingMap.GetEncodingString( EncodingMap.GetEncoding( ( string )names.Current ) ) );
+            }
+        }
+
+        [ Test ]
+        public void BitFieldNamingAnUnknownEnumerationIsNotLoaded()
+        {
+            SidDocument sid = FromText( MinimalSid.Replace( "<DataItem Name=\"Kept\"",
+                "<Structure Name=\"Flags\"><Field Name=\"Bits\"><BitFields Size=\"8\" IsSigned=\"false\">" +
+                "<Field Name=\"Mode\" Position=\"0\" Size=\"2\" IsSigned=\"false\" Enumeration=\"Missing\" /></BitFields></Field></Structure>" +
+                "<StructureItem Name=\"Flag Set\" Structure=\"Flags\" Access=\"ReadWrite\"><CommunicationProperties><Servlink Handle=\"65\" /></CommunicationProperties></StructureItem>" +
+                "<DataItem Name=\"Kept\"" ) );
+            CollectionAssert.IsEmpty( sid.StructureParameterDescriptors );
+            CollectionAssert.AreEqual( new[] { "Also Kept", "Kept" }, Names( sid.ParameterDescriptors.Keys ) );
+        }
+
+        [ Test ]
+        public void StreamThatCannotBeReadFailsTheConstruction()
+        {
+            var closed = new MemoryStream( Encoding.UTF8.GetBytes( MinimalSid ) );
+            closed.Close();
+            Assert.Throws< ObjectDisposedException >( () => new SidDocument( closed ) );
         }
     }
 }
