@@ -25,7 +25,7 @@ namespace Obtanix.Sid
                         return AccessType.DeviceOnlyWrite;
                     case "ProgramOnlyWrite":
                         accessHidden = false;
-                        return AccessType.ReadWrite;
+                        return AccessType.ProgramOnlyWrite;
                     default:
                         accessHidden = false;
                         return (AccessType)Enum.Parse(typeof(AccessType), accessAttribute.Value);

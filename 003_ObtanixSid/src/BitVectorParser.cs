@@ -68,6 +68,7 @@ namespace Obtanix.Sid
             //
             foreach (XmlNode bitNode in dataTypeNode.ChildNodes)
             {
+                if (bitNode.NodeType != XmlNodeType.Element) continue;
                 ParseBitNode(bitNode);
             }
             return new IntegerDescriptor(_size, _isSigned);

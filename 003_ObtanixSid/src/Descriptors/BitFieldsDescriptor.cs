@@ -99,7 +99,7 @@ namespace Obtanix.Sid.Descriptors
             {
                 var bitFieldParameterDescriptor =
                     bitFieldDescriptorsWithFieldValues.Keys.FirstOrDefault(fieldDescriptor =>
-                        fieldDescriptor.Name.ToString().EndsWith(bitFieldDescriptor.Name));
+                        fieldDescriptor.Name.ToString().EndsWith("-" + bitFieldDescriptor.Name));
                 if (null == bitFieldParameterDescriptor)
                 {
                     if (null != initialValue) continue;

@@ -154,6 +154,11 @@ namespace Obtanix.Sid.Descriptors
                 this.Translations = info.GetValue("Translations", typeof (object));
             }
 
+            if (info.Exists("IsAnalog"))
+            {
+                this.IsAnalog = info.GetBoolean("IsAnalog");
+            }
+
             object elementsObject = info.GetValue("_elements", typeof (object));
 
 			if (elementsObject is EnumerationElement[])
@@ -180,6 +185,7 @@ namespace Obtanix.Sid.Descriptors
 			info.AddValue("_elements", this._elements);
 			info.AddValue("_elseText", this._elseText);
 		    info.AddValue("Translations", this.Translations);
+		    info.AddValue("IsAnalog", this.IsAnalog);
 		}
 
 		#endregion
@@ -245,6 +251,7 @@ namespace Obtanix.Sid.Descriptors
 			}
 		}
 
+		[JsonProperty(PropertyName = "IsAnalog")]
 		public bool IsAnalog { get; set; }
 		#endregion
 
@@ -379,7 +386,7 @@ namespace Obtanix.Sid.Descriptors
 				}
 				else
 				{
-					Trace.WriteLine(string.Format("Unexpected Enumeration Element attribute ({0}) in Enumeration ({1}) in SID file.", elementAttribute, this._name), "SID Parser");
+					Trace.WriteLine(string.Format("Unexpected Enumeration Element attribute ({0}) in Enumeration ({1}) in SID file.", elementAttribute.Name, this._name), "SID Parser");
 				}
 			}
 

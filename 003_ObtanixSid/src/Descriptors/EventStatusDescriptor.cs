@@ -683,6 +683,7 @@ namespace Obtanix.Sid.Descriptors
 
             if (handleAttribute != null)
             {
+                if (stateHandleAttribute == null || commandHandleAttribute == null) throw new FormatException("Missing attributes");
                 _communicationProperties = new CommunicationProperties(XmlConvert.ToUInt32(handleAttribute.Value));
                 _stateCommunicationProperties = new CommunicationProperties(XmlConvert.ToUInt32(stateHandleAttribute.Value));
                 _commandCommunicationProperties = new CommunicationProperties(XmlConvert.ToUInt32(commandHandleAttribute.Value));
@@ -706,7 +707,6 @@ namespace Obtanix.Sid.Descriptors
                 }
                 else if (node.Name.Equals("Event"))
                 {
-                    _attributes = attributeDescriptorList.ToArray();
                     eventDescriptorList.Add(new EventDescriptor(node));
                 }
                 else if (node.Name.Equals("Security"))
@@ -754,6 +754,7 @@ namespace Obtanix.Sid.Descriptors
             {
                 throw new FormatException("Missing StateCommunicationProperties elements");
             }
+            _attributes = attributeDescriptorList.ToArray();
             _eventDescriptors = eventDescriptorList.ToArray();
 
             if (_commandCommunicationProperties != null && _commands == null)

@@ -223,7 +223,7 @@ namespace Obtanix.Sid.Descriptors
 
     public object PrimitiveSampleValue
     {
-      get { return 1.0; }
+      get { return 1.0m; }
     }
 
     public IConvertible ConvertToPrimitive(TextValue value)

@@ -44,7 +44,7 @@ namespace Obtanix.Sid.Descriptors
                     }
                     else
                     {
-                        System.Diagnostics.Trace.WriteLine(string.Format("Unexpected attribute value ({0}) in Group ({1}) in SID file.", attributeNode.Name, _name), "SID Parser");
+                        System.Diagnostics.Trace.WriteLine(string.Format("Unexpected attribute value ({0}) in Group ({1}) in SID file.", attributeNode.Value, _name), "SID Parser");
                     }
                 }
                 else

@@ -65,6 +65,12 @@ namespace Obtanix.Sid.Descriptors
             Trace.WriteLine(string.Format("Missing CommunicationProperties in MultiParamArrayElement definition in SID file."), "SID Parser");
             throw new FormatException(string.Format("Missing CommunicationProperties in MultiParamArrayElement definition in SID file."));
          }
+
+         if (_dataTypeDescriptor == null)
+         {
+            Trace.WriteLine("Missing Float or Integer element in MultiParamArrayElement definition in SID file.", "SID Parser");
+            throw new FormatException("Missing Float or Integer element in MultiParamArrayElement definition in SID file.");
+         }
       }
 
       public MultiParamArrayElementDescriptor(CommunicationProperties communicationProperties, uint nonVolatileGroupId, IDataTypeDescriptor dataTypeDescriptor)

@@ -166,7 +166,7 @@ namespace Obtanix.Sid.Descriptors
             get
             {
                 var nameArray = AsArray;
-                return nameArray[nameArray.Length - 1];
+                return nameArray.Length == 0 ? string.Empty : nameArray[nameArray.Length - 1];
             }
         }
 

@@ -19,6 +19,7 @@ namespace Obtanix.Sid.Descriptors
     [JsonObject(MemberSerialization.OptIn)]
     public class StructureParameterDescriptor : IParameterDescriptor, ISerializable, IEquatable<StructureParameterDescriptor>
     {
+        [JsonProperty(PropertyName = "NonVolatileGroupId")]
         private uint _nonVolatileGroupId = uint.MaxValue;
 
         [JsonProperty(PropertyName = "Access")] [JsonConverter(typeof(StringEnumConverter))]
@@ -243,7 +244,6 @@ namespace Obtanix.Sid.Descriptors
         /// <summary>
         /// NonVolatileGroupId
         /// </summary>
-        [JsonProperty(PropertyName = "NonVolatileGroupId")]
         public uint NonVolatileGroupId => _nonVolatileGroupId;
 
         /// <summary>
@@ -357,7 +357,7 @@ namespace Obtanix.Sid.Descriptors
                     foreach (var fieldValue in fieldValues)
                     {
                         if (fieldValue.Key.IsBitField &&
-                            fieldValue.Key.BitFieldBaseParameterName.ToString().EndsWith(fieldDescriptor.Name))
+                            fieldValue.Key.BitFieldBaseParameterName.ToString().EndsWith("." + fieldDescriptor.Name))
                         {
                             fieldValuesForBitField.Add(fieldValue.Key, fieldValue.Value);
                         }
@@ -373,7 +373,7 @@ namespace Obtanix.Sid.Descriptors
                 else
                 {
                     var foundFieldDescriptor =
-                        fieldValues.Keys.FirstOrDefault(fv => fv.Name.ToString().EndsWith(fieldDescriptor.Name));
+                        fieldValues.Keys.FirstOrDefault(fv => fv.Name.ToString().EndsWith("." + fieldDescriptor.Name));
 
                     if (foundFieldDescriptor == null && InitialValue == null)
                     {

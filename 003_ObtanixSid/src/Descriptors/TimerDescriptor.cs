@@ -168,8 +168,8 @@ namespace Obtanix.Sid.Descriptors
                 switch (_size)
                 {
                     case 8: return (byte)1;
-                    case 16: return (short)1;
-                    default: return 1;
+                    case 16: return (ushort)1;
+                    default: return 1u;
                 }
             }
         }

@@ -102,7 +102,7 @@ namespace Obtanix.Sid.Descriptors
         if (Regex.IsMatch(inputValue.AsString(), rawValueRegex))
         {
           var numbers = inputValue.AsString().Split(' ');
-          DateTime temp = BaseTime.AddSeconds(double.Parse(numbers[0]) + (double.Parse(numbers[1])) / 1000000);
+          DateTime temp = BaseTime.AddSeconds(double.Parse(numbers[0]) + (double.Parse(numbers[1])) / 1000);
           if (temp.Year == BaseTime.Year)
           {
             return new TimeSpan(temp.Subtract(BaseTime).Ticks);

@@ -71,6 +71,49 @@ namespace Obtanix.Sid
         }
 
         [ Test ]
+        public void ProgramOnlyWriteAccessAndRawTimesKeepTheirMeaning()
+        {
+            Assert.AreEqual( AccessType.ProgramOnlyWrite, AccessTypeFunctions.Parse( Xml( "<DataItem Access=\"ProgramOnlyWrite\" />" ).Attributes[ 0 ], "test", out _ ) );
+            var bytes = new byte[ 8 ];
+            new WgTimeDescriptor( WgTimeDescriptor.WgTimeType.DateTime ).WriteValueToStream( new TextValue( "1714566600 250" ), new MemoryDataStream( bytes, true, false ) );
+            Assert.AreEqual( "66 32 35 C8 00 00 00 FA", Hex( bytes ) );
+        }
+
+        [ Test ]
+        public void EmptyNamesAndValuesStayEmpty()
+        {
+            Assert.AreEqual( string.Empty, ParameterName.NullParameterName.LastSubName );
+            Assert.AreEqual( 0, new TextValue( new TextValue[ 0 ] ).ElementCount );
+            Assert.AreEqual( 0, new TextValue( new TextValue[] { null } ).ElementCount );
+        }
+
+        [ Test ]
+        public void AnalogEnumerationStaysAnalogWhenPersisted()
+        {
+            var analog = new EnumerationDescriptor( Xml( "<Enumeration Name=\"Level\" Analog=\"true\"><Element Name=\"Low\" Value=\"0\" /></Enumeration>" ), "" );
+            Assert.IsTrue( JsonConvert.DeserializeObject< EnumerationDescriptor >( JsonConvert.SerializeObject( analog ) ).IsAnalog );
+            var info = new System.Runtime.Serialization.SerializationInfo( typeof( EnumerationDescriptor ), new System.Runtime.Serialization.FormatterConverter() );
+            analog.GetObjectData( info, default );
+            var restored = ( EnumerationDescriptor )Activator.CreateInstance( typeof( EnumerationDescriptor ), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic,
+                                                                               null, new object[] { info, default( System.Runtime.Serialization.StreamingContext ) }, null );
+            Assert.IsTrue( restored.IsAnalog );
+        }
+
+        [ Test ]
+        public void StructureFieldsMatchTheirWholeNameAndKeepTheirGroupThroughJson()
+        {
+            var bands = new StructureDescriptor( new ParameterName( "Bands" ), new[] { new StructureFieldDescriptor( "Low", new IntegerDescriptor( 16, true ) ),
+                                                                                        new StructureFieldDescriptor( "Very Low", new IntegerDescriptor( 16, true ) ) } );
+            var item = new StructureParameterDescriptor( new ParameterName( "Alarm Bands" ), new CommunicationProperties( 11u ), bands, AccessType.ReadWrite,
+                                                         null, 0, 0, null, null, 5u, true );
+            ParameterDescriptor[] fields = item.FieldParameterDescriptors;
+            var values = new Dictionary< ParameterDescriptor, TextValue > { { fields[ 1 ], new TextValue( "-20" ) }, { fields[ 0 ], new TextValue( "-10" ) } };
+            Assert.AreEqual( "-10 -20", item.CreateValue( values ).ToString() );
+            var settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
+            Assert.AreEqual( 5u, JsonConvert.DeserializeObject< StructureParameterDescriptor >( JsonConvert.SerializeObject( item, settings ), settings ).NonVolatileGroupId );
+        }
+
+        [ Test ]
         public void ArraysConvertElementByElement()
         {
             var zones = ( ArrayDescriptor )( ( ParameterDescriptor )_sid.ArrayDescriptors[ new ParameterName( "Zone Temperatures" ) ] ).DataTypeDescriptor;
