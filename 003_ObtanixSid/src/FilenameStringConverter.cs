@@ -6,15 +6,15 @@ namespace Obtanix.Sid
     public class FilenameStringConverter
     {
         /// <summary>
-        /// String of all reserved characters in the filename, and last the escape character itself.
+        /// String of all reserved characters in the filename.
         /// </summary>
-        private const string Reserved = "\\/:*?\"<>|%";
+        private const string Reserved = "\\/:*?\"<>|";
 
         /// <summary>
         /// An array of safe strings to replace characters reserved by the file system.
         /// </summary>
         private static readonly string[] Replacement =
-            {"%5c", "%2f", "%3a", "%2a", "%3f", "%22", "%3c", "%3e", "%7c", "%25"};
+            {"%5c", "%2f", "%3a", "%2a", "%3f", "%22", "%3c", "%3e", "%7c"};
 
         /// <summary>
         /// Converts a string into no-reserved names.

@@ -120,15 +120,24 @@ namespace Obtanix.Sid
     /// <param name="valuesList">List of TextValues</param>
     public TextValue(TextValue[] valuesList)
     {
-      _value = new string[0];
       foreach (TextValue value in valuesList)
       {
         if (value != null)
         {
+          if (_value == null)
+          {
+            _value = new string[0];
+          }
+
           var oldLength = _value.Length;
           Array.Resize(ref _value, oldLength + value._value.Length);
           Array.Copy(value._value, 0, _value, oldLength, value._value.Length);
         }
+      }
+
+      if (_value == null)
+      {
+        _value = new string[0];
       }
 
       if (valuesList.Length > 0 && valuesList[0] != null)

@@ -707,6 +707,7 @@ namespace Obtanix.Sid.Descriptors
                 }
                 else if (node.Name.Equals("Event"))
                 {
+                    _attributes = attributeDescriptorList.ToArray();
                     eventDescriptorList.Add(new EventDescriptor(node));
                 }
                 else if (node.Name.Equals("Security"))
