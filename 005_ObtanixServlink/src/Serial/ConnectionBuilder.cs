@@ -200,6 +200,10 @@ namespace Obtanix.Servlink.Serial
                         Trace.WriteLine("Connect timer elapsed after connected");
                         return;
                     }
+                    if (null == _connectionEstablished)
+                    {
+                        return;
+                    }
                     try
                     {
                         Reconfigure(_channel);

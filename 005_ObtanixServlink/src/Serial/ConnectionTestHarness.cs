@@ -30,6 +30,8 @@ namespace Obtanix.Servlink.Serial
             {
                 _connection.Dispose();
             }
+            _communicationFailed.Close();
+            _output.Dispose();
         }
 
         public MemoryStream Output { get { return _output; } }

@@ -1,6 +1,7 @@
 namespace Obtanix.Servlink.Serial
 {
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.IO;
     using System.IO.Pipes;
@@ -52,7 +53,14 @@ namespace Obtanix.Servlink.Serial
                     _synchronizationContext.Post(
                         (callback) =>
                         {
-                            SendCommand(command, waiter);
+                            try
+                            {
+                                SendCommand(command, waiter);
+                            }
+                            catch (Exception e)
+                            {
+                                waiter.TrySetException(e);
+                            }
                         },
                         null);
                 }
@@ -64,13 +72,13 @@ namespace Obtanix.Servlink.Serial
             }
             finally
             {
-                _responseWaiters.Remove(command.UniqueIdentifier);
+                _responseWaiters.TryRemove(command.UniqueIdentifier, out _);
             }
         }
         private void SendCommand(CommandBase command, TaskCompletionSource<bool> waiter)
         {
             _pendingRequests.Add(command.UniqueIdentifier, command);
-            _responseWaiters.Add(command.UniqueIdentifier, waiter);
+            _responseWaiters.TryAdd(command.UniqueIdentifier, waiter);
             command.Send(StreamWriter);
         }
         protected void CommandFinished(CommandBase command)
@@ -148,9 +156,9 @@ namespace Obtanix.Servlink.Serial
         #region Fields
 
 
-        readonly SynchronizationContext _synchronizationContext;
+        private protected SynchronizationContext _synchronizationContext;
         readonly Dictionary<Guid, CommandBase> _pendingRequests = new Dictionary<Guid, CommandBase>();
-        readonly Dictionary<Guid, TaskCompletionSource<bool>> _responseWaiters = new Dictionary<Guid, TaskCompletionSource<bool>>();
+        readonly ConcurrentDictionary<Guid, TaskCompletionSource<bool>> _responseWaiters = new ConcurrentDictionary<Guid, TaskCompletionSource<bool>>();
 
         #endregion
 
@@ -182,7 +190,8 @@ namespace Obtanix.Servlink.Serial
         }
         public static NamedPipeClient Create(System.Diagnostics.Process process, int connectionTimeout, SynchronizationContext synchronizationContext)
         {
-            var result = new NamedPipeClient(process, connectionTimeout, synchronizationContext);
+            // initialized on the thread pool: the thread of synchronizationContext may be the one waiting here
+            var result = new NamedPipeClient(process, connectionTimeout, new SynchronizationContext());
             result.Connect();
             if (result.IsConnected)
             {
@@ -196,6 +205,7 @@ namespace Obtanix.Servlink.Serial
                     result.Dispose();
                     return null;
                 }
+                result._synchronizationContext = synchronizationContext;
                 return result;
             }
             result.Dispose();

@@ -77,6 +77,11 @@ namespace Obtanix.Servlink.Serial
             _synchronizationContext.Post(
                 delegate(object s)
                 {
+                    if (null == _channelCreated)
+                    {
+                        serialStream.Dispose();
+                        return;
+                    }
                     _channelCreated(serialStream);
                 },
                 null);

@@ -4,8 +4,8 @@ namespace Obtanix.Servlink.Serial
     {
         void SessionConnected(Session session);
         void SessionReconnecting(Session session);
-        void DiagnosticEvent(DiagnosticEventEnum diagnosticEvent, string message);
-        void BaudRateChanged(int baudRate);
+        void DiagnosticEvent(Session session, DiagnosticEventEnum diagnosticEvent, string message);
+        void BaudRateChanged(Session session, int baudRate);
     }
 
     enum SessionStatus

@@ -10,10 +10,11 @@ namespace Obtanix.Servlink.Serial
         private Connection _connection;
         private readonly ConnectionBuilder _connectionBuilder;
         private readonly string _portName;
-        private SessionStatusDispatcher _statusDispatcher = new SessionStatusDispatcher();
+        private SessionStatusDispatcher _statusDispatcher;
 
         public Session(string portName, int[] baudRates)
         {
+            _statusDispatcher = new SessionStatusDispatcher(this);
             _connectionBuilder = new SerialConnectionBuilder(portName, baudRates, _statusDispatcher);
             _portName = portName;
             Connect();

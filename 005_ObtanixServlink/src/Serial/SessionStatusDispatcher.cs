@@ -5,6 +5,12 @@ namespace Obtanix.Servlink.Serial
     internal class SessionStatusDispatcher
     {
         List<ISessionObserver> _observers = new List<ISessionObserver>();
+        readonly Session _session;
+
+        public SessionStatusDispatcher(Session session)
+        {
+            _session = session;
+        }
 
         public void Add(ISessionObserver observer)
         {
@@ -28,12 +34,12 @@ namespace Obtanix.Servlink.Serial
 
         public void IndicateDiagnosticEvent( DiagnosticEventEnum diagnosticEvent, string message )
         {
-            _observers.ForEach(observer => observer.DiagnosticEvent(diagnosticEvent, message));   
+            _observers.ForEach(observer => observer.DiagnosticEvent(_session, diagnosticEvent, message));   
         }
 
         public void IndicateBaudRateChanged(int baudRate)
         {
-            _observers.ForEach(observer => observer.BaudRateChanged(baudRate));
+            _observers.ForEach(observer => observer.BaudRateChanged(_session, baudRate));
         }
     }
 }

@@ -55,10 +55,10 @@ namespace Obtanix.Servlink.Serial
 		/// </param>
 		public void OpenSession(string portName, int[] baudRates)
 		{
-			_callback = OperationContext.Current.GetCallbackChannel<ISharedSerialCallback>();
 			try
 			{
 				CloseSession();
+				_callback = OperationContext.Current.GetCallbackChannel<ISharedSerialCallback>();
 				try
 				{
 					_session = _sharedSessions.AddSessionUser( portName, baudRates, out _isOwner, OwnershipAcquired );
@@ -89,10 +89,10 @@ namespace Obtanix.Servlink.Serial
 		/// <param name="telephoneNumber">The number to be dialed for a wide-area connection.</param>
 		public void OpenTelephoneSession(string lineName, string telephoneNumber)
 		{
-			_callback = OperationContext.Current.GetCallbackChannel<ISharedSerialCallback>();
 			try
 			{
 				CloseSession();
+				_callback = OperationContext.Current.GetCallbackChannel<ISharedSerialCallback>();
 				try
 				{
 					_session = _sharedSessions.AddSessionUser( lineName, telephoneNumber, out _isOwner, OwnershipAcquired );
@@ -261,12 +261,12 @@ namespace Obtanix.Servlink.Serial
 			InvokeCallbackAsynch( () => _callback.Reconnecting() );
 		}
 
-		void ISessionObserver.DiagnosticEvent( DiagnosticEventEnum diagnosticEvent, string message )
+		void ISessionObserver.DiagnosticEvent( Session session, DiagnosticEventEnum diagnosticEvent, string message )
 		{
 			InvokeCallbackAsynch( () => _callback.DiagnosticEvent( diagnosticEvent, message ) );
 		}
 
-		void ISessionObserver.BaudRateChanged( int baudRate )
+		void ISessionObserver.BaudRateChanged( Session session, int baudRate )
 		{
 			InvokeCallbackAsynch( () => _callback.BaudRateChanged( baudRate ) );
 		}
@@ -279,41 +279,43 @@ namespace Obtanix.Servlink.Serial
 		#endregion
 
 		/// <summary>
-		/// Invokes the mesger callback functions on a background thread to prevent blocking.
+		/// Invokes the mesger callback functions on a background thread, one after another in order, to prevent blocking.
 		/// </summary>
 		void InvokeCallbackAsynch( Action action )
 		{
-			Task.Run( () =>
+			_callbacks = _callbacks.ContinueWith( previous =>
 				{
+					var callback = _callback;
 					try
 					{
-						if ( _callback == null )
+						if ( callback == null )
 							return;
 
-						if ( ((ICommunicationObject)_callback).State != CommunicationState.Opened )
-							_callback = null;
+						if ( ((ICommunicationObject)callback).State != CommunicationState.Opened )
+							Interlocked.CompareExchange( ref _callback, null, callback );
 
 						else
 							action();
 					}
 					catch ( ObjectDisposedException )
 					{
-						_callback = null;
+						Interlocked.CompareExchange( ref _callback, null, callback );
 					}
 					catch ( CommunicationException )
 					{
-						_callback = null;
+						Interlocked.CompareExchange( ref _callback, null, callback );
 					}
 					catch ( Exception e )
 					{
 						Trace.WriteLine( e );
 					}
-				} );
+				}, TaskScheduler.Default );
         }
 
 		#region Fields
 
 		ISharedSerialCallback _callback;
+		Task _callbacks = Task.CompletedTask;
 		bool _isOwner;
 		Session _session;
 		readonly SynchronizationContext _synchronizationContext;

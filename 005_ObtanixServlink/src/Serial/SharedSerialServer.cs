@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using Obtanix.Servlink.Serial.Commands;
 
 namespace Obtanix.Servlink.Serial
@@ -135,7 +136,7 @@ namespace Obtanix.Servlink.Serial
             var session = _sharedSessions.GetSessionForUser(namedPipe);
             if (session == null) { return; }
             session.Reconnect();
-            _exchangesByService.Clear(); // All outstanding message exchanges are effectively lost.
+            foreach (var user in _sharedSessions.namedPipeServices(session)) { _exchangesByService.Remove(user); } // All outstanding message exchanges of the session are effectively lost.
         }
 
         private void ExchangeMessages(NamedPipeService namedPipe, ExchangeMessages command)
@@ -199,7 +200,7 @@ namespace Obtanix.Servlink.Serial
         {
             InvokeCallbackAsynch(async () =>
             {
-                foreach (var service in _namedPipeServices.ToArray())
+                foreach (var service in _sharedSessions.namedPipeServices(session))
                 {
                     if (service.IsConnected)
                     {
@@ -213,8 +214,8 @@ namespace Obtanix.Servlink.Serial
         {
             InvokeCallbackAsynch(async () =>
             {
-                _exchangesByService.Clear();
-                foreach (var service in _namedPipeServices.ToArray())
+                foreach (var user in _sharedSessions.namedPipeServices(session)) { _exchangesByService.Remove(user); }
+                foreach (var service in _sharedSessions.namedPipeServices(session))
                 {
                     if (service.IsConnected)
                     {
@@ -224,11 +225,11 @@ namespace Obtanix.Servlink.Serial
             });
         }
 
-        void ISessionObserver.DiagnosticEvent(DiagnosticEventEnum eventType, string message)
+        void ISessionObserver.DiagnosticEvent(Session session, DiagnosticEventEnum eventType, string message)
         {
             InvokeCallbackAsynch(async () =>
             {
-                foreach (var service in _namedPipeServices.ToArray())
+                foreach (var service in _sharedSessions.namedPipeServices(session))
                 {
                     if (service.IsConnected)
                     {
@@ -238,11 +239,11 @@ namespace Obtanix.Servlink.Serial
             });
         }
 
-        void ISessionObserver.BaudRateChanged(int baudRate)
+        void ISessionObserver.BaudRateChanged(Session session, int baudRate)
         {
             InvokeCallbackAsynch(async () =>
             {
-                foreach (var service in _namedPipeServices.ToArray())
+                foreach (var service in _sharedSessions.namedPipeServices(session))
                 {
                     if (service.IsConnected)
                     {
@@ -252,15 +253,15 @@ namespace Obtanix.Servlink.Serial
             });
         }
 
-        private void InvokeCallbackAsynch(Action action)
+        private void InvokeCallbackAsynch(Func<Task> action)
         {
             _synchronizationContext.Post(
-                state =>
+                async state =>
                 {
                     try
                     {
                         if(AllClientsDisconnected) { return; }
-                        action();
+                        await action();
                     }
                     catch( Exception exception)
                     {

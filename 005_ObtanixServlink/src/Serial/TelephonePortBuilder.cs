@@ -38,7 +38,7 @@ namespace Obtanix.Servlink.Serial
 		public void Dispose()
 		{
 			CloseLine();
-			_tapi.Shutdown();
+			_tapi?.Shutdown();
 			System.GC.SuppressFinalize(this);
 			_disposed = true;
 		}

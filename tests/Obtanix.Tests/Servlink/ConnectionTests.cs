@@ -29,8 +29,8 @@ namespace Obtanix.Servlink.Serial
             public readonly List<DiagnosticEventEnum> Events = new List<DiagnosticEventEnum>();
             public void SessionConnected(Session session) { }
             public void SessionReconnecting(Session session) { }
-            public void DiagnosticEvent(DiagnosticEventEnum diagnosticEvent, string message) { Events.Add(diagnosticEvent); }
-            public void BaudRateChanged(int baudRate) { }
+            public void DiagnosticEvent(Session session, DiagnosticEventEnum diagnosticEvent, string message) { Events.Add(diagnosticEvent); }
+            public void BaudRateChanged(Session session, int baudRate) { }
         }
 
         /// <remarks>Holds what is posted (the retry timer's ticks) until the test runs it.</remarks>
@@ -69,7 +69,7 @@ namespace Obtanix.Servlink.Serial
             SynchronizationContext.SetSynchronizationContext(_context);
             _channel = new MemoryChannel();
             _observer = new Observer();
-            _dispatcher = new SessionStatusDispatcher();
+            _dispatcher = new SessionStatusDispatcher(null);
             _dispatcher.Add(_observer);
             _delivered = new List<string>();
         }

@@ -3,8 +3,10 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using NUnit.Framework;
 using Obtanix.Servlink.Serial;
 
@@ -25,6 +27,7 @@ namespace Obtanix.Tests.Servlink
         DispatcherThread _clientThread;
         SharedSerialServer _server;
         CountingTelemetry _telemetry;
+        readonly List<Process> _otherProcesses = new List<Process>();
 
         string HostPort => Path.Combine(_directory, "host");
 
@@ -57,12 +60,30 @@ namespace Obtanix.Tests.Servlink
             _socat.Kill();
             _device.WaitForExit();
             _socat.WaitForExit();
+            _otherProcesses.ForEach(process => { process.Kill(); process.WaitForExit(); });
+            _otherProcesses.Clear();
             Directory.Delete(_directory, true);
         }
 
         void StartDevice(params string[] switches)
         {
             _device = Start(Path.Combine(TestContext.CurrentContext.TestDirectory, "ServlinkDevice"), new[] { Path.Combine(_directory, "device"), "--baud", "19200", "--peer", HostPort }.Concat(switches).ToArray());
+        }
+
+        /// <summary>
+        /// A second pty pair with its own device stand-in, given the switches; gives its host end.
+        /// </summary>
+        string OtherPort(params string[] switches)
+        {
+            var host = Path.Combine(_directory, "otherhost");
+            var device = Path.Combine(_directory, "otherdevice");
+            _otherProcesses.Add(Start("socat", $"pty,raw,echo=0,link={host}", $"pty,raw,echo=0,link={device}"));
+            for (var ii = 0; ii < 50 && !(File.Exists(host) && File.Exists(device)); ++ii)
+            {
+                Thread.Sleep(100);
+            }
+            _otherProcesses.Add(Start(Path.Combine(TestContext.CurrentContext.TestDirectory, "ServlinkDevice"), new[] { device, "--baud", "19200", "--peer", host }.Concat(switches).ToArray()));
+            return host;
         }
 
         static Process Start(string program, params string[] arguments)
@@ -73,7 +94,7 @@ namespace Obtanix.Tests.Servlink
             return process;
         }
 
-        SharedSerialClient OpenSession(BlockingCollection<string> events)
+        SharedSerialClient OpenSession(BlockingCollection<string> events, string portName = null)
         {
             var client = PipeClients.Connect(() => new SharedSerialClient(Process.GetCurrentProcess(), 3000, _clientThread.Context));
             client.Connected += (isOwner, maxExchangeCount, maxInByteCount, maxOutByteCount) => events.Add($"Connected {isOwner} {maxExchangeCount} {maxInByteCount} {maxOutByteCount}");
@@ -83,7 +104,7 @@ namespace Obtanix.Tests.Servlink
             client.CommandFailed += message => events.Add("CommandFailed " + message);
             client.Reconnecting += () => events.Add("Reconnecting");
             client.DiagnosticEvent += (diagnosticEvent, message) => events.Add("DiagnosticEvent " + diagnosticEvent);
-            client.OpenSession(HostPort, BaudRates).Wait();
+            client.OpenSession(portName ?? HostPort, BaudRates).Wait();
             return client;
         }
 
@@ -195,6 +216,54 @@ namespace Obtanix.Tests.Servlink
             client.ExchangeMessages(4, new byte[] { 0x04 }, 2, 3, 250).Wait();
             StringAssert.Contains("Session has been closed", Until(events, "CommandFailed"));
             client.Close();
+        }
+
+        [Test]
+        public void SessionsOnOtherPortsKeepTheirEventsAndExchanges()
+        {
+            var otherEvents = new BlockingCollection<string>();
+            var other = OpenSession(otherEvents, OtherPort("--silent-after", "1", "--silent-for", "2"));
+            Until(otherEvents, "Connected True");
+            var events = new BlockingCollection<string>();
+            var client = OpenSession(events);
+            Until(events, "Connected True");
+
+            // the other device answers one message, then stays silent while this session reconnects
+            other.ExchangeMessages(1, new byte[] { 0x01 }, 2, 3, 250).Wait();
+            var seen = Until(otherEvents, "MessagesExchanged 1 01");
+            other.ExchangeMessages(2, new byte[] { 0x02 }, 0.4f, 8, 250).Wait();
+            client.ReconnectSession().Wait();
+            Until(events, "Connected True");
+            seen += ", " + Until(otherEvents, "MessagesExchanged 2 02");
+            StringAssert.DoesNotContain("Connected False", seen);
+            StringAssert.DoesNotContain("Reconnecting", seen);
+            other.Close();
+            client.Close();
+        }
+
+        [Test]
+        public void ServerDisposedWhileANotificationAwaitsItsReplyKeepsItsDispatcher()
+        {
+            // a client that opens a session and answers nothing the server sends
+            using (var pipe = new NamedPipeClientStream(".", NamedPipeBase.PipeName, PipeDirection.InOut))
+            {
+                pipe.Connect(3000);
+                new Obtanix.Servlink.Serial.Commands.OpenSession(HostPort, BaudRates, null, null).Send(new StreamWriter(pipe));
+                var reader = new StreamReader(pipe);
+                var lines = Task.Run(() => reader.ReadLine() + reader.ReadLine());
+                Assert.IsTrue(lines.Wait(10000), "no BaudRateChanged");
+                StringAssert.Contains("\"BaudRate\":", lines.Result);
+                _serverThread.Invoke(() => { _server.Dispose(); return 0; });
+                _serverThread.Invoke(() => 0);
+                Assert.IsNull(_serverThread.Invoke(() => _serverThread.Unhandled));
+            }
+        }
+
+        [Test]
+        public void SessionDisposedRightAfterItIsMadeKeepsTheDispatcher()
+        {
+            _serverThread.Invoke(() => { new Session(HostPort, BaudRates).Dispose(); return 0; });
+            Assert.IsNull(_serverThread.Invoke(() => _serverThread.Unhandled));
         }
     }
 }

@@ -29,13 +29,23 @@ namespace Obtanix.Tests.Servlink
                 Context = new DispatcherSynchronizationContext(_dispatcher);
                 SynchronizationContext.SetSynchronizationContext(Context);
                 started.Set();
-                Dispatcher.Run();
+                for (var running = true; running; )
+                {
+                    // Run leaves on an exception from posted work: note it and go on
+                    try { Dispatcher.Run(); running = false; }
+                    catch (Exception e) { Unhandled = e; }
+                }
             }) { IsBackground = true };
             _thread.Start();
             started.Wait();
         }
 
         public SynchronizationContext Context { get; private set; }
+
+        /// <summary>
+        /// The last exception that posted work threw, which leaves the dispatcher loop in the host.
+        /// </summary>
+        public Exception Unhandled { get; private set; }
 
         public T Invoke<T>(Func<T> work)
         {
@@ -65,6 +75,7 @@ namespace Obtanix.Tests.Servlink
         {
             _dispatcher.BeginInvokeShutdown(DispatcherPriority.Send);
             _thread.Join();
+            Assert.IsNull(Unhandled, "posted work threw");
         }
     }
 
@@ -165,6 +176,17 @@ namespace Obtanix.Tests.Servlink
             var reply = (Initialize)Ask(new Initialize(2, null, null));
             Assert.AreEqual(ResultCode.Successful, reply.Result);
             Assert.IsFalse(reply.IsApiVersionSupported);
+        }
+
+        [Test]
+        public void CreateOnTheThreadOfItsContextReturnsTheClient()
+        {
+            var uiThread = new DispatcherThread();
+            var creating = Task.Run(() => PipeClients.Connect(() => uiThread.Invoke(() => NamedPipeClient.Create(Process.GetCurrentProcess(), 3000, uiThread.Context))));
+            Assert.IsTrue(creating.Wait(30000), "Create waits for the thread it blocks");
+            Assert.IsNotNull(creating.Result);
+            creating.Result.Dispose();
+            uiThread.Dispose();
         }
 
         [Test]

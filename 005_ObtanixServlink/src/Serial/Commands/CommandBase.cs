@@ -56,10 +56,10 @@ namespace Obtanix.Servlink.Serial.Commands
                 using (CancellationTokenSource cancellationTokenSource = new CancellationTokenSource(TimeoutMillisec))
                 {
                     string outgoingMessage = JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.None);
-                    writer.WriteLine(outgoingMessage);
+                    writer.WriteLineAsync(outgoingMessage.AsMemory(), cancellationTokenSource.Token).GetAwaiter().GetResult();
 
                     // force the Stream to write the buffer. 
-                    writer.Flush();
+                    writer.FlushAsync(cancellationTokenSource.Token).GetAwaiter().GetResult();
                 }
             }
             catch (OperationCanceledException)
