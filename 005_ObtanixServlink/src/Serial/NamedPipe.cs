@@ -53,14 +53,7 @@ namespace Obtanix.Servlink.Serial
                     _synchronizationContext.Post(
                         (callback) =>
                         {
-                            try
-                            {
-                                SendCommand(command, waiter);
-                            }
-                            catch (Exception e)
-                            {
-                                waiter.TrySetException(e);
-                            }
+                            SendCommand(command, waiter);
                         },
                         null);
                 }
