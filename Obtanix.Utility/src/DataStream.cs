@@ -107,7 +107,7 @@ namespace Obtanix.Utility
                 {
                     throw new EndOfStreamException();
                 }
-                value = _leastSignificantByteFirst ? value | ( ( ulong )( byte )next << ( 8 * i ) ) : ( value << 8 ) | ( byte )next;
+                value = _leastSignificantByteFirst ? value | ( ( ulong )next << ( 8 * i ) ) : ( value << 8 ) | ( byte )next;
             }
             return value;
         }

@@ -89,7 +89,7 @@ namespace Obtanix.Utility
             var waiting = new Thread( () => { try { stream.ReadByte(); } catch ( Exception ex ) { failure = ex; } } );
             waiting.Start();
             // closing again wakes the reader should it only have begun to wait after the first close
-            for ( int ii = 0; ii < 50 && !waiting.Join( 100 ); ++ii )
+            for ( int attempt = 0; attempt < 50 && !waiting.Join( 100 ); ++attempt )
             {
                 stream.Close();
             }
