@@ -162,8 +162,8 @@ namespace Obtanix.LicenseAuthorization
             // The caption is clipped to the smaller of its measured width and the control width.
             // For example, a caption measuring 140.2 in a 100-pixel control is drawn in 100 pixels
             // and ends with an ellipsis.
-            int controlWidth = (int)Math.Min(Math.Ceiling(titleSize.Width), Math.Ceiling((double)Width));
-            RectangleF rect = new RectangleF(0, 0, controlWidth, titleSize.Height);
+            int clippedWidth = (int)Math.Min(Math.Ceiling(titleSize.Width), Math.Ceiling((double)Width));
+            RectangleF rect = new RectangleF(0, 0, clippedWidth, titleSize.Height);
             graphics.DrawString(Text, Font, brush, rect, format);
             format.Dispose();
             // Returns the full measured size, not the clipped one, so the caller starts the line
@@ -212,10 +212,8 @@ namespace Obtanix.LicenseAuthorization
         protected override void OnPaint(PaintEventArgs pe)
         {
             // With no caption both values stay at the client origin, so the line runs along row 0.
-            // Note that startX holds the vertical offset and startY the horizontal one, which is
-            // why they appear in swapped order in the DrawSeparator call below.
-            int startX = ClientRectangle.Top;
-            int startY = ClientRectangle.Left;
+            int startY = ClientRectangle.Top;
+            int startX = ClientRectangle.Left;
             SizeF titleSize = new SizeF(0, 0);
 
             // Handle title
@@ -225,14 +223,14 @@ namespace Obtanix.LicenseAuthorization
                 titleSize = DrawTitle(pe.Graphics);
                 // For example, a caption measuring 40.3 by 13.2 gives a line at y = 7 starting at
                 // x = 41, and sets Height to 14.
-                startX += (int)Math.Ceiling(titleSize.Height / 2);
-                startY += (int)Math.Ceiling(titleSize.Width);
+                startY += (int)Math.Ceiling(titleSize.Height / 2);
+                startX += (int)Math.Ceiling(titleSize.Width);
                 // Changing Height here resizes the control, and ResizeRedraw then schedules
                 // another paint whenever the height actually changes.
                 Height = (int)Math.Ceiling(titleSize.Height);
             }
 
-            DrawSeparator(pe.Graphics, startY, startX);
+            DrawSeparator(pe.Graphics, startX, startY);
             // base.OnPaint raises the Paint event after the built-in drawing, so subscribers draw
             // on top of the line.
             base.OnPaint(pe);
