@@ -150,8 +150,7 @@ namespace SOSServiceConfig
                {
                   // Returned as the enum name, e.g. "Automatic"; the form parses this text back
                   // into the enum.
-                  var sst = serviceController.StartType;
-                  return sst.ToString();
+                  return serviceController.StartType.ToString();
                }
             }
             catch (Exception ex)
