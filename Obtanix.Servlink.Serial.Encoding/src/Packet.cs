@@ -75,8 +75,8 @@ namespace Obtanix.Servlink.Serial.Encoding
 
         private static bool IsStuffed(int value)
         {
-            return value == 0x01 || value == 0x03 || value == 0x0D ||
-                   value == 0x10 || value == 0x11 || value == 0x13;
+            return value == Start || value == End || value == 0x0D ||
+                   value == Escape || value == 0x11 || value == 0x13;
         }
 
         private static void WriteStuffed(Stream output, int value)
