@@ -181,7 +181,7 @@ namespace Obtanix.Sid.Descriptors
 
         public static IDataTypeDescriptor BuildDescriptor(byte servlinkTypeId)
         {
-            if (servlinkTypeId == 66)
+            if (servlinkTypeId == TimerServlinkTypeId)
             {
                 return new TimerDescriptor(32, 250f);
             }
