@@ -97,7 +97,7 @@ namespace Obtanix.Sid
             bool signed = true;
             string enumeration = string.Empty;
             bool isEnumerated = false;
-            uint maximumPercentageChange = 10;
+            uint maximumPercentageChange = SidDocument.DefaultMaximumPercentageChanged;
             foreach (XmlNode attributeNode in dataTypeNode.Attributes)
             {
                 if (attributeNode.Name.Equals("Size"))
@@ -149,7 +149,7 @@ namespace Obtanix.Sid
         private IDataTypeDescriptor ParseFloat(XmlNode dataTypeNode)
         {
             FloatDescriptor.PrecisionEnum precision = FloatDescriptor.PrecisionEnum.Single;
-            uint maximumPercentageChange = 10;
+            uint maximumPercentageChange = SidDocument.DefaultMaximumPercentageChanged;
             foreach (XmlNode attributeNode in dataTypeNode.Attributes)
             {
                 if (attributeNode.Name.Equals("Precision"))
@@ -183,7 +183,7 @@ namespace Obtanix.Sid
         {
             int whole = 0;
             int fraction = 0;
-            uint maximumPercentageChange = 10;
+            uint maximumPercentageChange = SidDocument.DefaultMaximumPercentageChanged;
             foreach (XmlNode attributeNode in dataTypeNode.Attributes)
             {
                 if (attributeNode.Name.Equals("Whole"))

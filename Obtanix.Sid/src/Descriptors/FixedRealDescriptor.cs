@@ -17,13 +17,13 @@ namespace Obtanix.Sid.Descriptors
     [JsonProperty(PropertyName = "ParamN_fractionSizeame")]
     private readonly int _fractionSize;
     [JsonProperty(PropertyName = "MaximumPercentageChange")]
-    private uint _maximumPercentageChange = 10;
+    private uint _maximumPercentageChange = SidDocument.DefaultMaximumPercentageChanged;
 
     [JsonConstructor]
     protected FixedRealDescriptor()
     { }
 
-    public FixedRealDescriptor(int wholeSize, int fractionSize) : this(wholeSize, fractionSize, 10)
+    public FixedRealDescriptor(int wholeSize, int fractionSize) : this(wholeSize, fractionSize, SidDocument.DefaultMaximumPercentageChanged)
     { }
 
     public FixedRealDescriptor(int wholeSize, int fractionSize, uint maximumPercentageChange)
@@ -43,11 +43,11 @@ namespace Obtanix.Sid.Descriptors
       }
       else
       {
-        _maximumPercentageChange = 10;
+        _maximumPercentageChange = SidDocument.DefaultMaximumPercentageChanged;
       }
       if (_maximumPercentageChange == 0)
       {
-        _maximumPercentageChange = 10;
+        _maximumPercentageChange = SidDocument.DefaultMaximumPercentageChanged;
       }
     }
 

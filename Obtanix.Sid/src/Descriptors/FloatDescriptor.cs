@@ -20,14 +20,14 @@ namespace Obtanix.Sid.Descriptors
     [JsonConverter(typeof(StringEnumConverter))]
     private readonly PrecisionEnum _precision;
     [JsonProperty(PropertyName = "MaximumPercentageChange")]
-    private uint _maximumPercentageChange = 10;
+    private uint _maximumPercentageChange = SidDocument.DefaultMaximumPercentageChanged;
 
     [JsonConstructor]
     private FloatDescriptor()
     {
     }
 
-    public FloatDescriptor(PrecisionEnum precisionString) : this(precisionString, 10)
+    public FloatDescriptor(PrecisionEnum precisionString) : this(precisionString, SidDocument.DefaultMaximumPercentageChanged)
     {
     }
 
@@ -47,11 +47,11 @@ namespace Obtanix.Sid.Descriptors
       }
       else
       {
-        _maximumPercentageChange = 10;
+        _maximumPercentageChange = SidDocument.DefaultMaximumPercentageChanged;
       }
       if (_maximumPercentageChange == 0)
       {
-        _maximumPercentageChange = 10;
+        _maximumPercentageChange = SidDocument.DefaultMaximumPercentageChanged;
       }
     }
 

@@ -20,7 +20,7 @@ namespace Obtanix.Sid.Descriptors
         /// </summary>
         /// <param name="size"></param>
         /// <param name="isSigned"></param>
-        public IntegerDescriptor(int size, bool isSigned) : this(size, isSigned, 10)
+        public IntegerDescriptor(int size, bool isSigned) : this(size, isSigned, SidDocument.DefaultMaximumPercentageChanged)
         {
         }
         /// <summary>
@@ -43,7 +43,7 @@ namespace Obtanix.Sid.Descriptors
         private readonly bool _isSigned;
 
         [JsonProperty("MaximumPercentageChange")]
-        private uint _maximumPercentageChange = 10;
+        private uint _maximumPercentageChange = SidDocument.DefaultMaximumPercentageChanged;
 
         [JsonConstructor]
         internal IntegerDescriptor()
@@ -71,12 +71,12 @@ namespace Obtanix.Sid.Descriptors
             }
             else
             {
-                _maximumPercentageChange = 10;
+                _maximumPercentageChange = SidDocument.DefaultMaximumPercentageChanged;
             }
 
             if (_maximumPercentageChange == 0)
             {
-                _maximumPercentageChange = 10; // Changes can only be positive, default to 10%
+                _maximumPercentageChange = SidDocument.DefaultMaximumPercentageChanged; // Changes can only be positive, default to 10%
             }
         }
 
