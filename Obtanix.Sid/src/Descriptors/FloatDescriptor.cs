@@ -27,7 +27,7 @@ namespace Obtanix.Sid.Descriptors
     {
     }
 
-    public FloatDescriptor(PrecisionEnum precisionString) : this(precisionString, SidDocument.DefaultMaximumPercentageChanged)
+    public FloatDescriptor(PrecisionEnum precision) : this(precision, SidDocument.DefaultMaximumPercentageChanged)
     {
     }
 
