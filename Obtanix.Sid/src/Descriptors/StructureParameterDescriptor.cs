@@ -78,7 +78,7 @@ namespace Obtanix.Sid.Descriptors
         public StructureParameterDescriptor(SerializationInfo info, StreamingContext context)
         {
             _nonVolatileGroupId = uint.MaxValue;
-            bool bIsReadOnly = false;
+            bool bIsAccessHidden = false;
             bool bIsDataHidden = false;
 
             Name = (ParameterName)info.GetValue("Name", typeof(ParameterName));
@@ -88,7 +88,7 @@ namespace Obtanix.Sid.Descriptors
             if (!info.TryGet("_access", ref _access))
             {
                 var legacyAccess = (LegacyAccessType)info.GetValue("_access", typeof(LegacyAccessType));
-                _access = AccessTypeFunctions.FixLegacyAccessType(legacyAccess, out bIsReadOnly);
+                _access = AccessTypeFunctions.FixLegacyAccessType(legacyAccess, out bIsAccessHidden);
             }
             info.TryGet("IsHidden", ref bIsDataHidden);
             
@@ -99,7 +99,7 @@ namespace Obtanix.Sid.Descriptors
             Description = info.GetString("Description");
             _nonVolatileGroupId = info.GetUInt32("_nonVolatileGroupId");
             _fieldParameterDescriptors = (ParameterDescriptor[])info.GetValue("_fieldParameterDescriptors", typeof(ParameterDescriptor[]));
-            IsHidden = bIsReadOnly || bIsDataHidden;
+            IsHidden = bIsAccessHidden || bIsDataHidden;
         }
 
         public void GetObjectData(SerializationInfo info, StreamingContext context)
@@ -453,9 +453,9 @@ namespace Obtanix.Sid.Descriptors
 
             if (_nonVolatileGroupId != uint.MaxValue)
             {
-                var description = document.CreateElement(@"NonVolatileGroupId");
-                description.InnerText = XmlConvert.ToString(_nonVolatileGroupId);
-                item.AppendChild(description);
+                var nonVolatileGroupId = document.CreateElement(@"NonVolatileGroupId");
+                nonVolatileGroupId.InnerText = XmlConvert.ToString(_nonVolatileGroupId);
+                item.AppendChild(nonVolatileGroupId);
             }
 
             return item;
@@ -483,10 +483,10 @@ namespace Obtanix.Sid.Descriptors
                 }
                 else if (attr.Name.Equals(@"Access"))
                 {
-                    _access = AccessTypeFunctions.Parse(attr, string.Format("StructureItem ({0})", Name), out bool readOnlyStructValue);
+                    _access = AccessTypeFunctions.Parse(attr, string.Format("StructureItem ({0})", Name), out bool accessHidden);
                     if (structureNode.Attributes.Cast<XmlNode>().Any(otherAttr => otherAttr.Name.Equals(@"Hidden")) == false)
                     {
-                        IsHidden = readOnlyStructValue; // If Hidden attribute is set, we will set after else if list processed.
+                        IsHidden = accessHidden; // If Hidden attribute is set, we will set after else if list processed.
                     }
                 }
                 else if (attr.Name.Equals(@"Hidden"))
@@ -509,7 +509,7 @@ namespace Obtanix.Sid.Descriptors
 
         private void ParseChildElements(XmlNode structureNode)
         {
-            var securityDescriptor = new SecurityParser(string.Format("StructureItem ({0})", Name));
+            var securityParser = new SecurityParser(string.Format("StructureItem ({0})", Name));
 
             foreach (XmlNode node in structureNode.ChildNodes)
             {
@@ -519,7 +519,7 @@ namespace Obtanix.Sid.Descriptors
                 }
                 else if (node.Name.Equals("Security"))
                 {
-                    securityDescriptor.Parse(node);
+                    securityParser.Parse(node);
                 }
                 else if (node.Name.Equals(@"InitialValue"))
                 {
@@ -544,8 +544,8 @@ namespace Obtanix.Sid.Descriptors
                 throw new FormatException(@"Missing CommunicationProperties element in StructureItem (" + Name + @") in SID file.");
             }
 
-            ReadSecurityLevel = securityDescriptor.ReadLevel;
-            WriteSecurityLevel = securityDescriptor.WriteLevel;
+            ReadSecurityLevel = securityParser.ReadLevel;
+            WriteSecurityLevel = securityParser.WriteLevel;
         }
 
         #endregion
