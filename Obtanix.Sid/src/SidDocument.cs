@@ -414,17 +414,17 @@ namespace Obtanix.Sid
         {
             _securityDllDirectory = Path.GetDirectoryName( sidFilePath );
 
-            Stream refreshStream = null;
+            Stream fileStream = null;
             try
             {
-                refreshStream = new FileStream( sidFilePath, FileMode.Open, FileAccess.Read );
-                InitializeXMLReader( refreshStream );
+                fileStream = new FileStream( sidFilePath, FileMode.Open, FileAccess.Read );
+                InitializeXMLReader( fileStream );
             }
             catch( Exception exception )
             {
-                if( refreshStream != null )
+                if( fileStream != null )
                 {
-                    refreshStream.Close();
+                    fileStream.Close();
                 }
                 throw exception;
             }
