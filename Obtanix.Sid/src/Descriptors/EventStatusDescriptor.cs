@@ -904,14 +904,14 @@ namespace Obtanix.Sid.Descriptors
 
         #region comparison helpers
 
-        private static bool ArrayEquals(IList a1, IList a2)
+        private static bool ArrayEquals(IList array1, IList array2)
         {
-            if (a1 == a2) return true;
-            if (a1 == null || a2 == null || a1.GetType() != a2.GetType() || a1.Count != a2.Count)
+            if (array1 == array2) return true;
+            if (array1 == null || array2 == null || array1.GetType() != array2.GetType() || array1.Count != array2.Count)
                 return false;
-            for (int i = 0; i < a1.Count; ++i)
+            for (int i = 0; i < array1.Count; ++i)
             {
-                if (!Equals(a1[i], a2[i]))
+                if (!Equals(array1[i], array2[i]))
                     return false;
             }
             return true;
