@@ -268,10 +268,10 @@ namespace Obtanix.Sid
     /// <returns>A boolean that represents what is stored by this TextValue object</returns>
     public bool AsBoolean()
     {
-      bool tmp;
-      if (bool.TryParse(_value[0], out tmp))
+      bool boolValue;
+      if (bool.TryParse(_value[0], out boolValue))
       {
-        return tmp;
+        return boolValue;
       }
 
       float f;

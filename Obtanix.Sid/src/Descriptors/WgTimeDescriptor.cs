@@ -102,12 +102,12 @@ namespace Obtanix.Sid.Descriptors
         if (Regex.IsMatch(inputValue.AsString(), rawValueRegex))
         {
           var numbers = inputValue.AsString().Split(' ');
-          DateTime temp = BaseTime.AddSeconds(double.Parse(numbers[0]) + (double.Parse(numbers[1])) / 1000);
-          if (temp.Year == BaseTime.Year)
+          DateTime dateTime = BaseTime.AddSeconds(double.Parse(numbers[0]) + (double.Parse(numbers[1])) / 1000);
+          if (dateTime.Year == BaseTime.Year)
           {
-            return new TimeSpan(temp.Subtract(BaseTime).Ticks);
+            return new TimeSpan(dateTime.Subtract(BaseTime).Ticks);
           }
-          return temp;
+          return dateTime;
         }
       }
 
@@ -212,9 +212,9 @@ namespace Obtanix.Sid.Descriptors
     public TextValue CreateValue(string value)
     {
       string[] parts = value.Split(' ');
-      DateTime tmp = BaseTime.AddSeconds(uint.Parse(parts[0]));
-      tmp = tmp.AddMilliseconds(uint.Parse(parts[1]));
-      return CreateValue(tmp);
+      DateTime dateTime = BaseTime.AddSeconds(uint.Parse(parts[0]));
+      dateTime = dateTime.AddMilliseconds(uint.Parse(parts[1]));
+      return CreateValue(dateTime);
     }
 
     public TextValue CreateValue(DateTime dateTime)
