@@ -107,7 +107,7 @@ namespace Obtanix.Sid
                         new TextValue(bitFieldDescriptor.ExtractFieldValue(_baseInitialValue), _baseInitialValue.CultureInfo);
 
             ParameterDescriptor parameterDescriptor = new ParameterDescriptor(name, new CommunicationProperties(0u, null, null), null, _access, false, bitFieldDescriptor, _readSecurityLevel,
-                                              _writeSecurityLevel, bitFieldInitialValue, (RangeLimitDescriptor)null, (RangeLimitDescriptor)null, (string)null, (string)null,
+                                              _writeSecurityLevel, bitFieldInitialValue, null, null, null, null,
                                               _nonVolatileGroupNumber);
             _parameterDescriptors.Add(parameterDescriptor);
         }
