@@ -79,7 +79,7 @@ namespace Obtanix.Servlink.Serial
                 var abortExchanges = command as AbortMessageExchanges;
                 if (initializeCommand != null)
                 {
-                    initializeCommand.IsApiVersionSupported = initializeCommand.RequestedApiVersion == 1;
+                    initializeCommand.IsApiVersionSupported = initializeCommand.RequestedApiVersion == NamedPipeBase.CurrentApiVersion;
                 }
                 else if (openSessionCommand != null)
                 {
