@@ -51,7 +51,7 @@ namespace Obtanix.Servlink.Serial
                 if (_synchronizationContext != SynchronizationContext.Current)
                 {
                     _synchronizationContext.Post(
-                        (callback) =>
+                        (state) =>
                         {
                             SendCommand(command, waiter);
                         },
@@ -88,7 +88,7 @@ namespace Obtanix.Servlink.Serial
             if (_synchronizationContext != SynchronizationContext.Current)
             {
                 _synchronizationContext.Post(
-                    (callback) =>
+                    (state) =>
                     {
                         _pendingRequests.Remove(command.UniqueIdentifier);
                         SignalResponseWaiter(command.UniqueIdentifier);
@@ -106,7 +106,7 @@ namespace Obtanix.Servlink.Serial
             if (_synchronizationContext != SynchronizationContext.Current)
             {
                 _synchronizationContext.Post(
-                    (callback) =>
+                    (state) =>
                     {
                         _responseWaiters.Clear();
                         _pendingRequests.Clear();
@@ -129,7 +129,7 @@ namespace Obtanix.Servlink.Serial
         protected void ProcessCommand(CommandBase command)
         {
             _synchronizationContext.Post(
-                (callback) =>
+                (state) =>
                 {
                     if (_pendingRequests.ContainsKey(command.UniqueIdentifier))
                     {

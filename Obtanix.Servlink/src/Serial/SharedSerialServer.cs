@@ -175,11 +175,11 @@ namespace Obtanix.Servlink.Serial
 
             foreach (var exchangeId in command.ExchangeIds)
             {
-                Dictionary<ushort, MessageExchange> exchangesByService = _exchangesByService[namedPipe];
-                if (exchangesByService.ContainsKey(exchangeId))
+                Dictionary<ushort, MessageExchange> exchangesById = _exchangesByService[namedPipe];
+                if (exchangesById.ContainsKey(exchangeId))
                 {
-                    exchanges.Add(exchangesByService[exchangeId]);
-                    exchangesByService.Remove(exchangeId);
+                    exchanges.Add(exchangesById[exchangeId]);
+                    exchangesById.Remove(exchangeId);
                 }
             }
             session.AbortMessageExchanges(exchanges);

@@ -24,59 +24,59 @@ namespace Obtanix.Servlink.Serial
         [Test]
         public void TestAddSessionUserSerialPort()
         {
-            var tof = false;
+            var isOwner = false;
 
             var fakeSession = Isolate.Fake.Instance<Session>();
             Isolate.Swap.NextInstance<Session>().With(fakeSession);
 
             // Add is the owner
-            var actual = _sharedSessions.AddSessionUser("Port", new int[]{}, out tof, () => { });
+            var actual = _sharedSessions.AddSessionUser("Port", new int[]{}, out isOwner, () => { });
 
             Assert.NotNull(actual, "Session was null");
-            Assert.IsTrue(tof, "IsOwner was not changed");
+            Assert.IsTrue(isOwner, "IsOwner was not changed");
         }
 
         [Test]
         public void TestAddSessionUserModem()
         {
-            var tof = false;
+            var isOwner = false;
 
             var fakeSession = Isolate.Fake.Instance<Session>();
             Isolate.Swap.NextInstance<Session>().With(fakeSession);
 
             // Add is the owner
-            var actual = _sharedSessions.AddSessionUser("Line", "555-0100", out tof, () => { });
+            var actual = _sharedSessions.AddSessionUser("Line", "555-0100", out isOwner, () => { });
 
             Assert.NotNull(actual, "Session was null");
-            Assert.IsTrue(tof, "IsOwner was not changed");
+            Assert.IsTrue(isOwner, "IsOwner was not changed");
         }
 
         [Test]
         public void TestAddUserExistingSession()
         {
             const string portName = "Port";
-            var params2 = new int[] { };
-            var tof = false;
+            var baudRates = new int[] { };
+            var isOwner = false;
 
             var fakeSession = Isolate.Fake.Instance<Session>();
             Isolate.Swap.NextInstance<Session>().With(fakeSession);
 
             // Add is the owner
-            var actual = _sharedSessions.AddSessionUser(portName, params2, out tof, () => { });
+            var actual = _sharedSessions.AddSessionUser(portName, baudRates, out isOwner, () => { });
 
             Assert.NotNull(actual, "Session was null");
-            Assert.IsTrue(tof, "IsOwner was not changed");
+            Assert.IsTrue(isOwner, "IsOwner was not changed");
 
             // Add isn't the owner
-            Assert.AreEqual(actual, _sharedSessions.AddSessionUser(portName, params2, out tof, () => { }));
-            Assert.IsFalse(tof, "IsOwner was not changed");
+            Assert.AreEqual(actual, _sharedSessions.AddSessionUser(portName, baudRates, out isOwner, () => { }));
+            Assert.IsFalse(isOwner, "IsOwner was not changed");
         }
 
         [Test]
         public void TestRemoveSessionUser()
         {
             const string portName = "Port";
-            var tof = false;
+            var isOwner = false;
 
             var session = Isolate.Fake.Instance<Session>();
             Isolate.Swap.NextInstance<Session>().With(session);
@@ -87,7 +87,7 @@ namespace Obtanix.Servlink.Serial
                 });
 
             // Add an owner so remove will dispose.
-            var actual = _sharedSessions.AddSessionUser(portName, new int[] { }, out tof, OwnershipAcquired);
+            var actual = _sharedSessions.AddSessionUser(portName, new int[] { }, out isOwner, OwnershipAcquired);
             _sharedSessions.RemoveSessionUser(actual, OwnershipAcquired);
 
             Isolate.Verify.WasCalledWithExactArguments(() => session.Dispose());
@@ -97,8 +97,8 @@ namespace Obtanix.Servlink.Serial
         public void TestRemoveSessionUserTransferOwner()
         {
             const string portName = "Port";
-            var param2 = new int[] { };
-            var tof = false;
+            var baudRates = new int[] { };
+            var isOwner = false;
 
             var session = Isolate.Fake.Instance<Session>();
             Isolate.Swap.NextInstance<Session>().With(session);
@@ -109,8 +109,8 @@ namespace Obtanix.Servlink.Serial
                 });
 
             // Add an owner.
-            var actual = _sharedSessions.AddSessionUser(portName, param2, out tof, OwnershipAcquired);
-            Assert.IsTrue(tof, "IsOwner was not changed");
+            var actual = _sharedSessions.AddSessionUser(portName, baudRates, out isOwner, OwnershipAcquired);
+            Assert.IsTrue(isOwner, "IsOwner was not changed");
 
             bool ownershipAcquiredCalled = false;
             void OwnershipAcquired2()
@@ -119,8 +119,8 @@ namespace Obtanix.Servlink.Serial
             }
              
             // Add isn't the owner
-            Assert.AreEqual(actual, _sharedSessions.AddSessionUser(portName, param2, out tof, OwnershipAcquired2));
-            Assert.IsFalse(tof, "IsOwner was not changed");
+            Assert.AreEqual(actual, _sharedSessions.AddSessionUser(portName, baudRates, out isOwner, OwnershipAcquired2));
+            Assert.IsFalse(isOwner, "IsOwner was not changed");
 
             // Remove the owner and transfer ownership
             _sharedSessions.RemoveSessionUser(actual, OwnershipAcquired);
@@ -131,7 +131,7 @@ namespace Obtanix.Servlink.Serial
         public void TestRemoveSessionUserInvalidSession()
         {
             const string portName = "Port";
-            var tof = false;
+            var isOwner = false;
 
             var session = Isolate.Fake.Instance<Session>();
             Isolate.Swap.NextInstance<Session>().With(session);
@@ -142,7 +142,7 @@ namespace Obtanix.Servlink.Serial
                 });
 
             // Add is an owner.
-            var actual = _sharedSessions.AddSessionUser(portName, new int[] { }, out tof, OwnershipAcquired);
+            var actual = _sharedSessions.AddSessionUser(portName, new int[] { }, out isOwner, OwnershipAcquired);
             _sharedSessions.RemoveSessionUser(actual, OwnershipAcquired);
 
             Isolate.Verify.WasCalledWithExactArguments(() => session.Dispose());
@@ -152,8 +152,8 @@ namespace Obtanix.Servlink.Serial
         public void TestRemoveSessionUserDontTransferOwner()
         {
             const string portName = "Port";
-            var param2 = new int[] { };
-            var tof = false;
+            var baudRates = new int[] { };
+            var isOwner = false;
 
             var session = Isolate.Fake.Instance<Session>();
             Isolate.Swap.NextInstance<Session>().With(session);
@@ -170,10 +170,10 @@ namespace Obtanix.Servlink.Serial
                 ownershipAcquiredCalled = true;
             }
 
-            var actual = _sharedSessions.AddSessionUser(portName, param2, out tof, OwnershipAcquired2);
+            var actual = _sharedSessions.AddSessionUser(portName, baudRates, out isOwner, OwnershipAcquired2);
 
             // Add isn't the owner
-            Assert.AreEqual(actual, _sharedSessions.AddSessionUser(portName, param2, out tof, OwnershipAcquired));
+            Assert.AreEqual(actual, _sharedSessions.AddSessionUser(portName, baudRates, out isOwner, OwnershipAcquired));
 
             // Remove the owner, but don't transfer ownership
             _sharedSessions.RemoveSessionUser(actual, OwnershipAcquired);

@@ -33,9 +33,9 @@ namespace Obtanix.Servlink.Serial.Commands
         {
             try
             {
-                var t = JObject.Parse(json);
+                var jsonObject = JObject.Parse(json);
 
-                var commandId = t["CommandIdentifier"].Value<int>();
+                var commandId = jsonObject["CommandIdentifier"].Value<int>();
                 CommandBase.CommandId id = (CommandBase.CommandId)commandId;
 
                 return (CommandBase)CallGenericMethod(_commandMap[id], json);
