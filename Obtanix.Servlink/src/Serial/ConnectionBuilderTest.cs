@@ -279,7 +279,7 @@ namespace Obtanix.Servlink.Serial
             builder.Abort();
             Assert.IsNull(this._connection);
             Isolate.Verify.WasCalledWithAnyArguments(() => channelBuilder.CreateChannel(null, null));
-            Assert.IsTrue(((TestConnectionBuilder)builder).AssertReconfigureWasCalled());
+            Assert.IsTrue(builder.AssertReconfigureWasCalled());
         }
 
         /// <summary>
