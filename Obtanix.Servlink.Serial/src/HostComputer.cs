@@ -160,9 +160,9 @@ namespace Obtanix.Servlink.Serial
             string escapedDriveLetter = driveLetter.Replace("\\", "\\\\").Replace("\"", "\\\"");
             ObjectQuery query = new ObjectQuery("ASSOCIATORS OF {win32_logicaldisk.DeviceID=\"" + escapedDriveLetter + "\"} where assocclass=Win32_LogicalDiskToPartition");
 
-            ManagementObjectSearcher winearchDisk = new ManagementObjectSearcher(scope, query);
+            ManagementObjectSearcher diskSearcher = new ManagementObjectSearcher(scope, query);
             string aggregateSerialNumber = null;
-            foreach (ManagementObject diskDrive in winearchDisk.Get())
+            foreach (ManagementObject diskDrive in diskSearcher.Get())
             {
                 aggregateSerialNumber = ExtractSerialNumber(diskDrive, false);
 
@@ -231,9 +231,9 @@ namespace Obtanix.Servlink.Serial
                     object value = mgtObj["ProcessorType"];
                     if (value != null)
                     {
-                        ushort cpuUsageState = (ushort)value;
+                        ushort processorType = (ushort)value;
 
-                        if (cpuUsageState == 3)
+                        if (processorType == 3)
                         {
                             AddStringId(mgtObj, "UniqueId", ref result);
                             AddStringId(mgtObj, "ProcessorId", ref result);
